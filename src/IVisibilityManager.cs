@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
-using Usuals.EventTools;
+using static Usuals.EventTools;
 
 namespace VM
 {

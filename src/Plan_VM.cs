@@ -839,16 +839,16 @@ namespace VM
             }
             switch (PlanDBL.EvaluateReferencedImagesStates(_plan))
             {
-                case ReferencedImagesState.ALL_REFERENCED_IMAGES_LOADED:
+                case BL.ReferencedImagesState.ALL_REFERENCED_IMAGES_LOADED:
                     ReferencedImagesState = ReferencedImagesState_VM.ALL_REFERENCED_IMAGES_LOADED;
                     break;
-                case ReferencedImagesState.NO_REFERENCED_IMAGES:
+                case BL.ReferencedImagesState.NO_REFERENCED_IMAGES:
                     ReferencedImagesState = ReferencedImagesState_VM.NOT_REFERENCED_IMAGES;
                     break;
-                case ReferencedImagesState.SOME_REFERENCED_IMAGES_LOADED:
+                case BL.ReferencedImagesState.SOME_REFERENCED_IMAGES_LOADED:
                     ReferencedImagesState = ReferencedImagesState_VM.ANY_REFERENCED_IMAGE_LOADED;
                     break;
-                case ReferencedImagesState.MISSING_REFERENCED_IMAGES:
+                case BL.ReferencedImagesState.MISSING_REFERENCED_IMAGES:
                     ReferencedImagesState = ReferencedImagesState_VM.NOT_ALL_REFERENCED_IMAGES_LOADED;
                     break;
                 default:

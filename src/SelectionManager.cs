@@ -116,6 +116,26 @@ namespace VM
             return mSelectedList.Contains(_selectable_item);
         }
 
+        /// <summary>
+        /// SELECTED when the item is in the list, PARTIALLY_SELECTED when a visible descendant
+        /// is, otherwise UNSELECTED.
+        /// </summary>
+        public SelectionStates_VM GetSelectionState(object _selectable_item)
+        {
+            if (IsSelected(_selectable_item))
+                return SelectionStates_VM.SELECTED;
+            ISelectable selectable_item = _selectable_item as ISelectable;
+            if (selectable_item != null)
+            {
+                foreach (object child in selectable_item.GetSelectChildren())
+                {
+                    if (VisibilityManager.IsVisible(child) && GetSelectionState(child) != SelectionStates_VM.UNSELECTED)
+                        return SelectionStates_VM.PARTIALLY_SELECTED;
+                }
+            }
+            return SelectionStates_VM.UNSELECTED;
+        }
+
         // You should only pass values returned from the PlanCollection (i.e. IStructureSet_VM, IRadiationSet_VM, IImageSet_VM etc.)
         // to avoid unwanted behaviour
         public void SelectionToggle(object _selectable_item)

@@ -40,7 +40,7 @@ namespace VM
                 {
                     SortRule_VM sortRuleVM = new SortRule_VM();
                     sortRuleVM.Rule = (PatientSortRule)item;
-                    if (sortRuleVM.Rule == PatientSortRule.Patient_Name)
+                    if (sortRuleVM.Rule == PatientSortRule.PatientName)
                         sortRuleVM.SortDirection = SortDirection.Descending;
                     rules_list.Add(sortRuleVM);
                 }  

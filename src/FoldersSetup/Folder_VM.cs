@@ -167,13 +167,13 @@ namespace VM.FoldersSetup
     {
       switch (_locked_state_dm)
       {
-        case LockedState.IS_LOCKED:
+        case DM.LockedState.IS_LOCKED:
           return LockedState_VM.IS_LOCKED;
 
-        case LockedState.IS_UNLOCKED:
+        case DM.LockedState.IS_UNLOCKED:
           return LockedState_VM.IS_UNLOCEKED;
 
-        case LockedState.IS_BEEING_LOCKED:
+        case DM.LockedState.IS_BEEING_LOCKED:
           return LockedState_VM.IS_BEEING_LOCKED;
 
         default:
@@ -190,15 +190,15 @@ namespace VM.FoldersSetup
       switch (_locked_state_)
       {
         case LockedState_VM.IS_LOCKED:
-          return LockedState.IS_LOCKED;
+          return DM.LockedState.IS_LOCKED;
 
         case LockedState_VM.IS_UNLOCEKED:
         case LockedState_VM.WILL_BE_UNLOCKED:
-          return LockedState.IS_UNLOCKED;
+          return DM.LockedState.IS_UNLOCKED;
 
         case LockedState_VM.WILL_BE_LOCKED:
         case LockedState_VM.IS_BEEING_LOCKED:
-          return LockedState.IS_BEEING_LOCKED;
+          return DM.LockedState.IS_BEEING_LOCKED;
 
         default:
           throw new ArgumentException();

@@ -24,7 +24,7 @@ namespace VM.NewViewModel
             if (_dose != null)
             {
                 DbID = _dose.ID;
-                NodeType = NewBL.NodeType.DOSE;
+                NodeType = NewBL.NodeType.Dose;
                 UpdateInfoString(_dose);
                 DoseType = _dose.DoseType;
                 DoseComment = _dose.DoseComment;

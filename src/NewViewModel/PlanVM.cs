@@ -12,11 +12,8 @@ using Usuals;
 
 using MathNet.Spatial.Euclidean;
 using OxyPlot.Series;
-using Basic_Mathematics;
 using VM.NewViewModel;
-using VM.Mock;
 using NewBL;
-using BL_Common;
 using NBL = NewBL;
 
 namespace VM.NewViewModel

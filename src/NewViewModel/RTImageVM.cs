@@ -6,9 +6,7 @@ using System.Windows;
 
 using Usuals;
 
-using Basic_Mathematics;
 using VM.NewViewModel;
-using VM.Mock;
 
 namespace VM.NewViewModel 
 {
@@ -31,7 +29,7 @@ namespace VM.NewViewModel
             if(_rtimage != null)
             {
                 DbID = _rtimage.ID;
-                NodeType = NewBL.NodeType.RTIMAGE;
+                NodeType = NewBL.NodeType.Image;
                 RTImageDescription = _rtimage.RTImageDescription;
                 RTImageLabel = _rtimage.RTImageLabel;
                 DisplayDateTime = _rtimage.CreationDateTime;

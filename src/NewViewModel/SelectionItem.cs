@@ -2,17 +2,13 @@ using System;
 using System.Runtime.CompilerServices;
 
 using BL;
-using BL_Common;
 using NewBL;
-using Basic_Mathematics;
 
 using MathNet.Spatial.Euclidean;
 
 using VM.NewViewModel;
-using VM.Mock;
 using NBL = NewBL;
 
-using Isolines;
 
 
 namespace VM.NewViewModel

@@ -146,7 +146,7 @@ namespace VM.ViewerViewModel
       // The distance is only shown when live dose is active or a dose drawing mode other than None
       // is selected.
       if (IsDoseToDisplay)
-        ShowDoseToFrameDistance = LiveDoseActive || (DoseDrawing != DoseDrawing.None);
+        ShowDoseToFrameDistance = LiveDoseActive || (DoseDrawing != DoseDrawing.OFF);
       else
         ShowDoseToFrameDistance = false;
     }

@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
 using MathNet.Spatial.Euclidean;
-using Usuals.EventTools;
+using static Usuals.EventTools;
 
 namespace VM.ViewerViewModel
 {

@@ -260,13 +260,13 @@ namespace VM.ViewerViewModel
 		/// </summary>
 		private void UpdateDoseUnits()
 		{
-			DM.DoseUnits dose_units = DM.DoseUnits.Relative;
+			DM.DoseUnits dose_units = DM.DoseUnits.RELATIVE;
 			if (IsolineList.Any())
 			{
 				dose_units = IsolineList.FirstOrDefault().Units;
 				if (IsolineList.Where(isoline => isoline.Units != dose_units).Any())
 				{
-					dose_units = DM.DoseUnits.Relative;
+					dose_units = DM.DoseUnits.RELATIVE;
 				}
 			}
 

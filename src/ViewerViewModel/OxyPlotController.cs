@@ -6,7 +6,7 @@ namespace VM.ViewerViewModel
     /// Mouse, key and touch bindings for the charts. Where the same input is bound more than once,
     /// the later binding wins.
     /// </summary>
-    public class OxyPlotController : ControllerBase
+    public class OxyPlotController : ControllerBase, IPlotController
     {
         public OxyPlotController() : base() 
         {

@@ -23,7 +23,7 @@ namespace VM.ViewerViewModel
             DoseStatisticsBL = _dose_statistic_bl;
             DVHGraph = _dvh_graph;
             UseAditionalYAxis = mUseAditionalYAxis;
-            LegendPlacement = LegendPlacement.Outside;
+            Legends.Add(new OxyPlot.Legends.Legend { LegendPlacement = OxyPlot.Legends.LegendPlacement.Outside });
             PlotMargins = new OxyThickness(40, 10, 40, 30);
             // The dose axis cannot pan below zero; its upper limit is set later by RescaleAxis
             // from the series data.

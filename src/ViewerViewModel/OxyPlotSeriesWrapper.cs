@@ -23,7 +23,7 @@ namespace VM.ViewerViewModel
             // The tracker text comes from GetNearestPoint, so the format string is left empty.
             TrackerFormatString = string.Empty;
             StrokeThickness = 1.0;
-            Smooth = false;            
+            InterpolationAlgorithm = null;            
             LineStyle = LineStyle.Dash;
             // tracked plot allow interpolation so that mouse movement reports also some point inbetween the data points
             CanTrackerInterpolatePoints = true;

@@ -266,8 +266,8 @@ namespace VM.ViewerViewModel
         {
             // Display flags only report whether the BL finds any ROI in each group; the selection
             // tri-states are not changed here.
-            AvoidanceROIsToDisplay = ROIs_VM_BL.GetROIs(this, BL.ROITypeGroup.Avoidance).Any();
-            TargetROIsToDisplay = ROIs_VM_BL.GetROIs(this, BL.ROITypeGroup.Targets).Any();
+            AvoidanceROIsToDisplay = ROIs_VM_BL.GetROIs(this, BL.ROITypeGroup.AVOIDANCE).Any();
+            TargetROIsToDisplay = ROIs_VM_BL.GetROIs(this, BL.ROITypeGroup.TARGET).Any();
         }
         #endregion // ROI-Management
     }

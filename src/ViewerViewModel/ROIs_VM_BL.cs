@@ -53,7 +53,7 @@ namespace VM.ViewerViewModel
       if (_rois_vm == null)
         return false;
 
-      var avoidances_list = _rois_vm.ROIList.Where(roi_vm => roi_vm.ROITypeGroup == ROITypeGroup.Avoidance);
+      var avoidances_list = _rois_vm.ROIList.Where(roi_vm => roi_vm.ROITypeGroup == ROITypeGroup.AVOIDANCE);
       return AreAllSelected(avoidances_list);
     }
 
@@ -67,7 +67,7 @@ namespace VM.ViewerViewModel
       if (_rois_vm == null)
         return false;
 
-      var target_list = _rois_vm.ROIList.Where(roi_vm => roi_vm.ROITypeGroup == ROITypeGroup.Target);
+      var target_list = _rois_vm.ROIList.Where(roi_vm => roi_vm.ROITypeGroup == ROITypeGroup.TARGET);
       return AreAllSelected(target_list);
     }
 
