@@ -322,7 +322,7 @@ namespace VM.FoldersSetup
         // The view-only states collapse here: WILL_BE_UNLOCKED becomes unlocked and WILL_BE_LOCKED
         // becomes being locked.
         folder.LockedState = (int)Folder_VM.ConvertLockedStateFromVmToDm(folder_info_vm.LockedState);
-        folder.LockedSince = folder_info_vm.LockedSince;
+        folder.LockedSince = folder_info_vm.LockedSince?.ToUniversalTime();
        
         folders.Add(folder);
       }
