@@ -374,7 +374,7 @@ namespace VM
             UpdateDisplayDateTime(_e.ObjectAdded);
 
             // Is our element not ok? Then we need to register it.
-            if (_e.ObjectAdded.CompletenessStateInterface.CompletenessState != CompletenessStateType.OK)
+            if (_e.ObjectAdded.CompletenessStateInterface.CompletenessState != CompletenessStateType.COMPLETE)
             {
                 _e.ObjectAdded.CompletenessStateInterface.PropertyChanged += mCompletenessStatePropertyChanged;
                 // Dictionary.Add throws if the same completeness interface is added twice.
@@ -404,7 +404,7 @@ namespace VM
             ICompletenessState completeness_state = sender as ICompletenessState;
 
             // Valid completeness state?
-            if (completeness_state != null && completeness_state.CompletenessState == CompletenessStateType.OK)
+            if (completeness_state != null && completeness_state.CompletenessState == CompletenessStateType.COMPLETE)
             {
                 // We don't need to listen to this one any more.
                 completeness_state.PropertyChanged -= mCompletenessStatePropertyChanged;

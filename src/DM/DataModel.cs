@@ -478,10 +478,21 @@ namespace DM
       return structure_set;
     }
 
+    /// <summary>
+    /// Gives the structure set its contoured images; an image not read yet is a STUB image that
+    /// becomes COMPLETE when its file is read.
+    /// </summary>
     private void ApplyReferencedImages(StructureSet _structure_set)
     {
-      var referenced_images = _structure_set.ReferencedImageUIDs
-        .Select(uid => Tuple.Create(uid, mImages.TryGetValue(uid, out Image image) ? (IImage)image : null)).ToList();
+      var referenced_images = _structure_set.ReferencedImageUIDs.Select(uid =>
+      {
+        if (!mImages.TryGetValue(uid, out Image image))
+        {
+          image = Register(mImages, new Image(), uid);
+          image.Completeness.CompletenessState = CompletenessStateType.STUB;
+        }
+        return Tuple.Create(uid, (IImage)image);
+      }).ToList();
       _structure_set.ApplyReferencedImages(referenced_images);
     }
 
@@ -583,9 +594,10 @@ namespace DM
     {
       DicomDataset dataset = _file.Dataset;
       string uid = dataset.GetString(DicomTags.SOPInstanceUID);
-      if (mImages.TryGetValue(uid, out Image existing))
+      mImages.TryGetValue(uid, out Image image);
+      if (image != null && image.Completeness.CompletenessState == CompletenessStateType.COMPLETE)
       {
-        return existing;
+        return image;
       }
       string series_uid = dataset.GetString(DicomTags.SeriesInstanceUID) ?? "";
       bool new_series = !mSeries.TryGetValue(series_uid, out Series series);
@@ -598,7 +610,7 @@ namespace DM
         series.SeriesNumber = dataset.GetInt(DicomTags.SeriesNumber);
         series.FOR = GetFrameOfReference(dataset.GetString(DicomTags.FrameOfReferenceUID));
       }
-      var image = Register(mImages, new Image(), uid);
+      image = image ?? Register(mImages, new Image(), uid);
       image.Series = series;
       image.CreationDateTime = GetCreationDateTime(dataset);
       image.Position = dataset.GetDoubles(DicomTags.ImagePositionPatient);
@@ -612,14 +624,11 @@ namespace DM
       image.RescaleIntercept = dataset.GetDouble(DicomTags.RescaleIntercept) ?? 0;
       image.PixelData = dataset.GetBytes(DicomTags.PixelData);
       image.PixelDataSupported = _file.PixelDataSupported && image.PixelData != null;
+      image.Completeness.CompletenessState = CompletenessStateType.COMPLETE;
       series.AddImage(image);
       if (new_series)
       {
         SeriesAdded?.Invoke(this, new AddedEventArgs<ISeries>(series));
-      }
-      if (mStructureSetsByImage.TryGetValue(uid, out List<StructureSet> structure_sets))
-      {
-        structure_sets.ForEach(ApplyReferencedImages);
       }
       return image;
     }
@@ -637,7 +646,7 @@ namespace DM
             mSeries.Remove(image.Series.UID);
             mObjectsByID.Remove(image.Series.DbID);
           }
-          if (mStructureSetsByImage.TryGetValue(image.UID, out List<StructureSet> structure_sets))
+          if (mStructureSetsByImage.TryGetValue(image.UID, out List<StructureSet> structure_sets) && structure_sets.Count > 0)
           {
             structure_sets.ForEach(ApplyReferencedImages);
           }
@@ -658,6 +667,11 @@ namespace DM
           foreach (var uid in structure_set.ReferencedImageUIDs)
           {
             mStructureSetsByImage[uid].Remove(structure_set);
+            if (mStructureSetsByImage[uid].Count == 0 && mImages.TryGetValue(uid, out Image stub) && stub.Series == null)
+            {
+              mImages.Remove(uid);
+              mObjectsByID.Remove(stub.DbID);
+            }
           }
           foreach (var plan in mPlans.Values.Where(plan => plan.StructureSet == structure_set))
           {

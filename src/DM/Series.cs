@@ -68,12 +68,6 @@ namespace DM
   /// </summary>
   public class Image : DataObject, IImage
   {
-    public Image()
-    {
-      // An image is complete once its file is read; series members report OK.
-      Completeness.CompletenessState = CompletenessStateType.OK;
-    }
-
     public Series Series { get; set; }
 
     public DateTime? CreationDateTime { get; set; }

@@ -41,7 +41,7 @@ namespace VM.Tests
       Assert.Equal(13.0, dose.Frames[1][3], 3);
       Assert.Single(plan.RTImages);
       Assert.Equal(3, series.ObjectsCount);
-      Assert.All(structure_set.ReferencedContourImages, pair => Assert.NotNull(pair.Item2));
+      Assert.All(structure_set.ReferencedContourImages, pair => Assert.Equal(CompletenessStateType.COMPLETE, pair.Item2.CompletenessStateInterface.CompletenessState));
       var ptv = (ROI)structure_set.ROIs.First();
       Assert.Equal(("PTV", "PTV", 3), (ptv.Name, ptv.InterpretedType, ptv.Contours.Count));
       Assert.Equal(System.Drawing.Color.FromArgb(255, 0, 0), ptv.DisplayColor);
@@ -100,6 +100,24 @@ namespace VM.Tests
       Assert.Equal(CompletenessStateType.STUB, data_model.Plans.Single().CompletenessStateInterface.CompletenessState);
       await data_model.DoNotWatchFolders(new[] { folder.Sub("dose") });
       Assert.Empty(data_model.Plans);
+    }
+
+    [Fact]
+    public async Task AStructureSetReadBeforeItsImagesGetsStubImagesThatComplete()
+    {
+      using var folder = new TempFolder();
+      new TestPatient(folder.Sub("ss")).WriteStructureSet();
+      new TestPatient(folder.Sub("ct")).WriteCT();
+      var data_model = new DataModel(null);
+      await data_model.AddToDomainDM(new[] { folder.Sub("ss") });
+      var structure_set = data_model.StructureSets.Single();
+      var stub = structure_set.ReferencedContourImages.First().Item2;
+      Assert.All(structure_set.ReferencedContourImages, pair => Assert.Equal(CompletenessStateType.STUB, pair.Item2.CompletenessStateInterface.CompletenessState));
+
+      await data_model.AddToDomainDM(new[] { folder.Sub("ct") });
+
+      Assert.Equal(CompletenessStateType.COMPLETE, stub.CompletenessStateInterface.CompletenessState);
+      Assert.Contains(stub, data_model.SeriesList.Single().Images);
     }
 
     [Fact]

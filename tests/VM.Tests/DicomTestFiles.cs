@@ -140,7 +140,7 @@ namespace VM.Tests
     public string DoseUID => "1.2.3." + ID + ".30";
     public string RTImageUID => "1.2.3." + ID + ".40";
     public string SeriesUID => "1.2.3." + ID + ".50";
-    public string ImageUID(int _slice) => "1.2.3." + ID + ".6" + _slice;
+    public string ImageUID(int _slice, int _series = 0) => "1.2.3." + ID + ".6" + _series + _slice;
 
     public DicomBuilder Common(string _modality, string _sop_uid)
     {
@@ -152,7 +152,7 @@ namespace VM.Tests
         .Str(DicomTags.InstanceCreationDate, "20240102", "DA").Str(DicomTags.InstanceCreationTime, "101500", "TM");
     }
 
-    public void WriteCT(string _transfer_syntax = DicomReader.ExplicitVRLittleEndian)
+    public void WriteCT(string _transfer_syntax = DicomReader.ExplicitVRLittleEndian, int _series = 0)
     {
       for (int slice = 0; slice < 3; slice++)
       {
@@ -161,15 +161,15 @@ namespace VM.Tests
         {
           BitConverter.GetBytes((short)(i * 10 + slice)).CopyTo(pixels, i * 2);
         }
-        Common("CT", ImageUID(slice))
-          .Str(DicomTags.SeriesInstanceUID, SeriesUID, "UI").Str(DicomTags.SeriesNumber, "3", "IS")
+        Common("CT", ImageUID(slice, _series))
+          .Str(DicomTags.SeriesInstanceUID, SeriesUID + _series, "UI").Str(DicomTags.SeriesNumber, (3 + _series).ToString(), "IS")
           .Str(DicomTags.SeriesDescription, "Planning CT").Str(DicomTags.FrameOfReferenceUID, FOR, "UI")
           .Nums(DicomTags.ImagePositionPatient, 0, 0, slice * 2).Nums(DicomTags.ImageOrientationPatient, 1, 0, 0, 0, 1, 0)
           .Nums(DicomTags.PixelSpacing, 1, 1).US(DicomTags.Rows, 4).US(DicomTags.Columns, 4)
           .US(DicomTags.BitsAllocated, 16).US(DicomTags.PixelRepresentation, 1)
           .Nums(DicomTags.RescaleIntercept, -1000).Nums(DicomTags.RescaleSlope, 1)
           .Set(DicomTags.PixelData, "OW", pixels)
-          .Save(Path.Combine(Folder, "CT" + slice + ".dcm"), _transfer_syntax);
+          .Save(Path.Combine(Folder, "CT" + _series + slice + ".dcm"), _transfer_syntax);
       }
     }
 
@@ -252,7 +252,9 @@ namespace VM.Tests
   }
 
   /// <summary>
-  /// A temporary folder removed after the test.
+  /// A temporary folder removed after the test. Creating it also leaves the test thread without a
+  /// synchronization context (the test runner installs one), so the dispatched event wrappers of
+  /// the view models call their handlers inline, as they do where no UI thread exists.
   /// </summary>
   public class TempFolder : IDisposable
   {
@@ -260,6 +262,7 @@ namespace VM.Tests
 
     public TempFolder()
     {
+      System.Threading.SynchronizationContext.SetSynchronizationContext(null);
       Directory.CreateDirectory(Path);
     }
 

@@ -1,0 +1,140 @@
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using BL;
+using DM;
+using Xunit;
+
+namespace VM.Tests
+{
+  /// <summary>
+  /// The gallery as the start builds it: data model, settings and the BL services.
+  /// </summary>
+  public class GalleryFixture : System.IDisposable
+  {
+    public GalleryFixture()
+    {
+      SetupDM = new SetupDM(Temp.Sub("setup.json"));
+      DataModel = new DataModel(SetupDM);
+      Framework = new DataFramework(DataModel, SetupDM, new InitializingAction());
+      Gallery = new GalleryViewModel(Framework.SetupBL, DataModel, Framework.BLClassFactory, Framework.PatientDBL,
+        Framework.DatedBL, Framework.PlanDBL, Framework.SeriesDBL, null);
+    }
+
+    public TempFolder Temp { get; } = new TempFolder();
+    public SetupDM SetupDM { get; }
+    public DataModel DataModel { get; }
+    public DataFramework Framework { get; }
+    public GalleryViewModel Gallery { get; }
+
+    public void Dispose()
+    {
+      Temp.Dispose();
+    }
+  }
+
+  public class GalleryTests
+  {
+    [Fact]
+    public async Task APopulatedPatientFillsTheGalleryLists()
+    {
+      using var fixture = new GalleryFixture();
+      var files = new TestPatient(fixture.Temp.Sub("data"));
+      files.WriteAll();
+      files.WriteCT(_series: 1);
+
+      await fixture.DataModel.AddToDomainDM(new[] { fixture.Temp.Sub("data") });
+
+      var gallery = fixture.Gallery;
+      var patient = Assert.Single(gallery.PatientList);
+      Assert.Equal(("Doe John", "P1", 1), (patient.FullNaturalPatientName, patient.ID, patient.PlansCount));
+      var plan = Assert.Single(gallery.PlanList);
+      Assert.Equal(("Prostate", PlanType_VM.EXTERNAL_PHOTON), (plan.Name, plan.PlanType));
+      Assert.Equal(NewViewModel.ApprovalStatusVM.APPROVED, plan.ApprovalModule.ApprovalStatus);
+      Assert.Equal((CanOpenPlanState_VM.PLAN_TO_OPEN, ReferencedImagesState_VM.ALL_REFERENCED_IMAGES_LOADED), (plan.CanOpenPlanState, plan.ReferencedImagesState));
+      Assert.True(plan.HasFullDose && plan.HasRTImage);
+      Assert.Equal("SS1", plan.StructureSet.Name);
+      Assert.Equal(new[] { "AP", "Arc" }, gallery.ObjectList.OfType<Beam_VM>().Select(beam => beam.Name));
+      var lone_series = Assert.Single(gallery.SeriesObjectList);
+      Assert.Equal((4, 3, CanOpenSeriesState_VM.SERIES_TO_OPEN), (lone_series.SeriesNumber, lone_series.NumberOfObjects, lone_series.CanOpenSeriesState));
+      Assert.Empty(gallery.StructureSetObjectList);
+      Assert.Equal(CanOpenPatientPlanState_VM.PLAN_TO_OPEN, patient.CanOpenPlanState);
+    }
+
+    [Fact]
+    public async Task APlanWithoutBeamsGetsThePlaceholderRowAndRemovedFilesRemoveTheRows()
+    {
+      using var fixture = new GalleryFixture();
+      var files = new TestPatient(fixture.Temp.Sub("data"));
+      files.WritePlan(_with_beams: false);
+      files.WriteStructureSet();
+
+      await fixture.DataModel.AddToDomainDM(new[] { fixture.Temp.Sub("data") });
+
+      var gallery = fixture.Gallery;
+      var plan = Assert.Single(gallery.PlanList);
+      Assert.Contains(gallery.ObjectList, row => row is ArtificialPlanChild_VM);
+      Assert.Equal((CanOpenPlanState_VM.PLAN_MISSING_IMAGES, ReferencedImagesState_VM.NOT_ALL_REFERENCED_IMAGES_LOADED), (plan.CanOpenPlanState, plan.ReferencedImagesState));
+
+      await fixture.DataModel.DoNotWatchFolders(new[] { fixture.Temp.Sub("data") });
+
+      Assert.Empty(gallery.PlanList);
+      Assert.Empty(gallery.PatientList);
+      Assert.DoesNotContain(gallery.ObjectList, row => row is ArtificialPlanChild_VM);
+    }
+
+    [Fact]
+    public async Task TheFilterNarrowsTheVisiblePatients()
+    {
+      using var fixture = new GalleryFixture();
+      new TestPatient(fixture.Temp.Sub("a"), "P1", "Doe^John").WriteCT();
+      new TestPatient(fixture.Temp.Sub("b"), "Q2", "Roe^Jane^Ann").WriteCT();
+      await fixture.DataModel.AddToDomainDM(new[] { fixture.Temp.Path });
+      var gallery = fixture.Gallery;
+      var doe = gallery.PatientList.Single(p => p.ID == "P1");
+      var roe = gallery.PatientList.Single(p => p.ID == "Q2");
+
+      gallery.VisibilityManager.SetFilterText("doe p1");
+      Assert.True(gallery.VisibilityManager.IsVisible(doe));
+      Assert.False(gallery.VisibilityManager.IsVisible(roe));
+
+      gallery.VisibilityManager.SetFilterText("\"jane^ann\"");
+      Assert.Equal(new[] { roe }, gallery.VisibilityManager.GetVisiblePatients());
+
+      gallery.VisibilityManager.SetFilterText("");
+      Assert.Equal(2, gallery.VisibilityManager.GetVisiblePatients().Count());
+    }
+
+    [Fact]
+    public void TheFolderHintAndTheInformationPanelFollowTheSettings()
+    {
+      using var fixture = new GalleryFixture();
+      var gallery = fixture.Gallery;
+      var folders_bl = new FoldersBL(fixture.SetupDM);
+
+      folders_bl.ApplyFoldersToWatch(new System.Collections.Generic.List<FolderInfo>(), null, null, null);
+      Assert.True(gallery.HasNotFolderToWatch && gallery.DisplaySetupFolderHelp);
+      folders_bl.ApplyFoldersToWatch(new System.Collections.Generic.List<FolderInfo> { new FolderInfo { Name = "F", Path = fixture.Temp.Path } }, null, null, null);
+      Assert.False(gallery.HasNotFolderToWatch || gallery.DisplaySetupFolderHelp);
+
+      gallery.DisplayDatabaseError(ErrorWarning_VM.UNEXPECTED_LOADING_ERROR);
+      gallery.DisplayDatabaseError(ErrorWarning_VM.UNEXPECTED_LOADING_ERROR);
+      gallery.DisplayDatabaseError(ErrorWarning_VM.CLIENT_DATABASE_CONNECTION_ERROR);
+      gallery.DisplayNoDatabase();
+      Assert.Equal(2, gallery.InformationContainer.Information.OfType<InformationDatabaseError_VM>().Count());
+      Assert.Single(gallery.InformationContainer.Information.OfType<InformationNoDatabase_VM>());
+    }
+
+    [Fact]
+    public async Task ReleaseDetachesTheGalleryFromTheDataModel()
+    {
+      using var fixture = new GalleryFixture();
+      fixture.Gallery.Release();
+      new TestPatient(fixture.Temp.Sub("data")).WriteAll();
+
+      await fixture.DataModel.AddToDomainDM(new[] { fixture.Temp.Sub("data") });
+
+      Assert.Empty(fixture.Gallery.PlanList);
+    }
+  }
+}
