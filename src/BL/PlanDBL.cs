@@ -293,7 +293,7 @@ namespace BL
     /// <summary>
     /// Samples the ROI slice by slice on a grid of half the dose spacing (points inside the
     /// contours by the even-odd rule), and builds the cumulative histogram in 1000 bins up to
-    /// the maximum dose.
+    /// the maximum dose, over the part of the ROI inside the dose grid.
     /// </summary>
     public void Calculate(DVH _dvh, DoseGrid _grid)
     {
@@ -327,13 +327,13 @@ namespace BL
             {
               continue;
             }
-            total += cell;
             double? dose = _grid.GetValue(Point3D.Origin + a * u + b * v + depth * normal);
             if (dose == null)
             {
               not_covered = true;
               continue;
             }
+            total += cell;
             volume_in_bin[Math.Max(0, Math.Min(bins, (int)(dose.Value / bin_width)))] += cell;
           }
         }

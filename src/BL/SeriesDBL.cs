@@ -76,7 +76,7 @@ namespace BL
       {
         return CanOpenSeriesState_BL.SERIES_NO_IMAGES;
       }
-      return images.All(image => image.PixelDataSupported) ? CanOpenSeriesState_BL.SERIES_TO_OPEN : CanOpenSeriesState_BL.SERIES_MISSING_IMAGES;
+      return images.All(image => image.PixelDataSupported && image.PixelData != null) ? CanOpenSeriesState_BL.SERIES_TO_OPEN : CanOpenSeriesState_BL.SERIES_MISSING_IMAGES;
     }
 
     public Task<ImageSourceInfo> GetImageAsync(CoordinateSystem _combined_transformation, double _viewport_width, double _viewport_height, double _window_width, double _window_center, ISeries _series, bool _try_populate)
@@ -107,13 +107,13 @@ namespace BL
       {
         return ErrorCode.NO_IMAGE_AT_POSITION;
       }
-      if (image.PixelData == null)
-      {
-        return ErrorCode.UNAVAILABLE_IMAGE_DATA;
-      }
       if (!image.PixelDataSupported)
       {
         return ErrorCode.UNSUPPROTED_IMAGE_DATA;
+      }
+      if (image.PixelData == null)
+      {
+        return ErrorCode.UNAVAILABLE_IMAGE_DATA;
       }
       _pixels = new byte[_width * _height];
       CoordinateSystem inverse = _combined_transformation.Invert();

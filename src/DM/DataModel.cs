@@ -623,7 +623,7 @@ namespace DM
       image.RescaleSlope = dataset.GetDouble(DicomTags.RescaleSlope) ?? 1;
       image.RescaleIntercept = dataset.GetDouble(DicomTags.RescaleIntercept) ?? 0;
       image.PixelData = dataset.GetBytes(DicomTags.PixelData);
-      image.PixelDataSupported = _file.PixelDataSupported && image.PixelData != null;
+      image.PixelDataSupported = _file.PixelDataSupported;
       image.Completeness.CompletenessState = CompletenessStateType.COMPLETE;
       series.AddImage(image);
       if (new_series)

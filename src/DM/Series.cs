@@ -101,6 +101,9 @@ namespace DM
 
     public byte[] PixelData { get; set; }
 
+    /// <summary>
+    /// The transfer syntax of the file lets its pixels be read.
+    /// </summary>
     public bool PixelDataSupported { get; set; }
 
     /// <summary>

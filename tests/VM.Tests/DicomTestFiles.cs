@@ -214,23 +214,28 @@ namespace VM.Tests
       plan.Save(Path.Combine(Folder, "RP.dcm"));
     }
 
-    public void WriteDose(string _transfer_syntax = DicomReader.ExplicitVRLittleEndian)
+    /// <summary>
+    /// Writes the dose; the stored values (cGy) come from _value(x, y, frame), x + 10 frame Gy by
+    /// default, on a grid whose first point is at (_origin_x, 0, 0).
+    /// </summary>
+    public void WriteDose(Func<int, int, int, int> _value = null, double _origin_x = 0)
     {
+      _value = _value ?? ((x, y, z) => x * 100 + z * 1000);
       var pixels = new byte[5 * 5 * 3 * 2];
       for (int z = 0; z < 3; z++)
         for (int y = 0; y < 5; y++)
           for (int x = 0; x < 5; x++)
-            BitConverter.GetBytes((ushort)(x * 100 + z * 1000)).CopyTo(pixels, ((z * 5 + y) * 5 + x) * 2);
+            BitConverter.GetBytes((ushort)_value(x, y, z)).CopyTo(pixels, ((z * 5 + y) * 5 + x) * 2);
       Common("RTDOSE", DoseUID)
         .Str(DicomTags.FrameOfReferenceUID, FOR, "UI").Str(DicomTags.DoseUnits, "GY", "CS").Str(DicomTags.DoseType, "PHYSICAL", "CS")
         .Str(DicomTags.DoseSummationType, "PLAN", "CS").Str(DicomTags.DoseComment, "total")
-        .Nums(DicomTags.ImagePositionPatient, 0, 0, 0).Nums(DicomTags.ImageOrientationPatient, 1, 0, 0, 0, 1, 0)
+        .Nums(DicomTags.ImagePositionPatient, _origin_x, 0, 0).Nums(DicomTags.ImageOrientationPatient, 1, 0, 0, 0, 1, 0)
         .Nums(DicomTags.PixelSpacing, 1, 1).US(DicomTags.Rows, 5).US(DicomTags.Columns, 5).Str(DicomTags.NumberOfFrames, "3", "IS")
         .Nums(DicomTags.GridFrameOffsetVector, 0, 2, 4).Nums(DicomTags.DoseGridScaling, 0.01)
         .US(DicomTags.BitsAllocated, 16).US(DicomTags.PixelRepresentation, 0)
         .Seq(DicomTags.ReferencedRTPlanSequence, new DicomBuilder().Str(DicomTags.ReferencedSOPInstanceUID, PlanUID, "UI"))
         .Set(DicomTags.PixelData, "OW", pixels)
-        .Save(Path.Combine(Folder, "RD.dcm"), _transfer_syntax);
+        .Save(Path.Combine(Folder, "RD.dcm"));
     }
 
     public void WriteRTImage()
