@@ -5,7 +5,7 @@ using System.Runtime.CompilerServices;
 
 namespace VM
 {
-    public class SortRule_VM
+    public class SortRule_VM : INotifyPropertyChanged
     {
         public SortRule_VM()
         {

@@ -7,7 +7,10 @@ namespace NewBL
   /// </summary>
   public partial class NewBL_Plan
   {
-    public NewBL_Plan()
+    /// <summary>
+    /// For the plan-type mapping alone.
+    /// </summary>
+    public NewBL_Plan() : base(null, null)
     {
     }
 

@@ -283,9 +283,7 @@ namespace VM.NewViewModel
       {
         if (AllSelected == true)
         {
-          // This adds _selectable_item, not the parent, while the parent is only reported as
-          // SELECTED.
-          AddSelectedItem(_selectable_item);
+          AddSelectedItem(parentputm);
           SetSelectionState(parentputm, SelectionStates_VM.SELECTED);
         }
         else
