@@ -117,9 +117,7 @@ namespace VM.ViewerViewModel
 
     public void SetInformationToDisplay(System.Collections.Generic.IReadOnlyList<ITooltipInfo> _new_information)
     {
-      // Writes the field directly, so no PropertyChanged is raised; bound views see the new list
-      // only after another notification or a set through TooltipInfoList.
-      mTooltipInfoList = _new_information;
+      TooltipInfoList = _new_information;
     }
 
     private void NotifyPropertyChanged([CallerMemberName] String propertyName = "")
