@@ -247,8 +247,9 @@ namespace DM
           }
         }
       }
-      catch (Exception ex) when (ex is FormatException || ex is ArgumentException || ex is IndexOutOfRangeException || ex is InvalidCastException)
+      catch (Exception)
       {
+        // A file whose content cannot be taken in is reported, and the scan goes on.
         LoadingError?.Invoke(this, new AddedEventArgs<string>(_file));
       }
     }

@@ -126,6 +126,30 @@ namespace VM.Tests
     }
 
     [Fact]
+    public async Task TheLegacySelectionSelectsAPatientsTreeAndReportsPartialStates()
+    {
+      using var fixture = new GalleryFixture();
+      var files = new TestPatient(fixture.Temp.Sub("data"));
+      files.WriteAll();
+      files.WriteCT(_series: 1);
+      await fixture.DataModel.AddToDomainDM(new[] { fixture.Temp.Sub("data") });
+      var manager = new SelectionManager(fixture.Gallery.VisibilityManager);
+      var patient = fixture.Gallery.PatientList.Single();
+      var plan = fixture.Gallery.PlanList.Single();
+
+      manager.SelectionToggle(patient);
+      Assert.Equal((SelectionStates_VM.SELECTED, SelectionStates_VM.SELECTED), (manager.GetSelectionState(patient), manager.GetSelectionState(plan)));
+      Assert.Equal(1, manager.SelectedPlansCount);
+
+      manager.SelectionToggle(plan);
+      Assert.Equal((SelectionStates_VM.PARTIALLY_SELECTED, SelectionStates_VM.UNSELECTED), (manager.GetSelectionState(patient), manager.GetSelectionState(plan)));
+
+      manager.SelectAll(false, fixture.Gallery.PatientList);
+      Assert.Equal(SelectionStates_VM.UNSELECTED, manager.GetSelectionState(patient));
+      Assert.False(manager.IsAnySelection);
+    }
+
+    [Fact]
     public async Task ReleaseDetachesTheGalleryFromTheDataModel()
     {
       using var fixture = new GalleryFixture();

@@ -95,9 +95,17 @@ namespace VM.Tests
       Assert.Equal(3, provider.FetchCount());
       Assert.Equal(new[] { "Alpha^Al", "Beta^Bo" }, patients.GetFetchRange(0, 2).Select(p => p.Name));
       Assert.Equal(new[] { "Gamma^Gu" }, patients.GetFetchRange(2, 2).Select(p => p.Name));
+      var virtual_list = new DataVirtualization.VirtualizingCollection<PatientVM>(provider);
+      int resets = 0;
+      virtual_list.CollectionChanged += (s, e) => resets++;
+      Assert.Equal(3, virtual_list.Count);
+      new TestPatient(temp.Sub("more"), "D4", "Delta^Di").WriteCT();
+      await data_model.AddToDomainDM(new[] { temp.Sub("more") });
+      virtual_list.UpdateCollection();
+      Assert.Equal((4, 1), (virtual_list.Count, resets));
       patients.SortRule = PatientSortRule.PatientID;
       patients.SortDirection = SortDirection.Descending;
-      Assert.Equal(new[] { "C1", "B7", "A9" }, patients.GetFetchRange(0, 3).Select(p => p.PersonID));
+      Assert.Equal(new[] { "D4", "C1", "B7" }, patients.GetFetchRange(0, 3).Select(p => p.PersonID));
     }
 
     [Fact]
