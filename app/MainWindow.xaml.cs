@@ -19,20 +19,22 @@ namespace DicomViewer
       ExportStatus.DataContext = mExportAction;
       LoadingProgress.DataContext = _loading;
       // The gallery lists show what the visibility manager lets through.
-      foreach (var list in new ItemsControl[] { PatientListBox, PlanListBox, ObjectListBox })
+      foreach (var list in GalleryLists)
       {
-        CollectionViewSource.GetDefaultView(list.ItemsSource).Filter = item => Gallery.VisibilityManager.IsVisible(item);
+        CollectionViewSource.GetDefaultView(list).Filter = item => Gallery.VisibilityManager.IsVisible(item);
       }
       Gallery.VisibilityManager.VisibilityChanged += (s, e) => Dispatcher.BeginInvoke(new System.Action(RefreshLists));
     }
 
     private GalleryViewModel Gallery => App.Current.Gallery;
 
+    private System.Collections.IEnumerable[] GalleryLists => new System.Collections.IEnumerable[] { Gallery.PatientList, Gallery.PlanList, Gallery.ObjectList };
+
     private void RefreshLists()
     {
-      foreach (var list in new ItemsControl[] { PatientListBox, PlanListBox, ObjectListBox })
+      foreach (var list in GalleryLists)
       {
-        CollectionViewSource.GetDefaultView(list.ItemsSource).Refresh();
+        CollectionViewSource.GetDefaultView(list).Refresh();
       }
     }
 
