@@ -8,7 +8,7 @@ namespace Usuals
   /// <summary>
   /// Event helpers. The *Dispatched wrappers capture the SynchronizationContext of the thread that
   /// creates them (on the UI thread that is WPF's dispatcher context); a call raised on another
-  /// thread is posted there, a call on the same context runs inline.
+  /// thread is posted there, a call on the creating thread runs inline.
   /// </summary>
   public static class EventTools
   {
@@ -35,25 +35,29 @@ namespace Usuals
     public static EventHandler<T> EventHandlerDispatched<T>(EventHandler<T> _handler)
     {
       var context = SynchronizationContext.Current;
-      return (s, e) => Dispatch(context, () => _handler(s, e));
+      int thread = Environment.CurrentManagedThreadId;
+      return (s, e) => Dispatch(context, thread, () => _handler(s, e));
     }
 
     public static EventHandler EventHandlerDispatched(EventHandler _handler)
     {
       var context = SynchronizationContext.Current;
-      return (s, e) => Dispatch(context, () => _handler(s, e));
+      int thread = Environment.CurrentManagedThreadId;
+      return (s, e) => Dispatch(context, thread, () => _handler(s, e));
     }
 
     public static PropertyChangedEventHandler PropertyChangedEventHandlerDispatched(EventHandler<PropertyChangedEventArgs> _handler)
     {
       var context = SynchronizationContext.Current;
-      return (s, e) => Dispatch(context, () => _handler(s, e));
+      int thread = Environment.CurrentManagedThreadId;
+      return (s, e) => Dispatch(context, thread, () => _handler(s, e));
     }
 
     public static NotifyCollectionChangedEventHandler NotifyCollectionChangedEventHandlerDispatched(EventHandler<NotifyCollectionChangedEventArgs> _handler)
     {
       var context = SynchronizationContext.Current;
-      return (s, e) => Dispatch(context, () => _handler(s, e));
+      int thread = Environment.CurrentManagedThreadId;
+      return (s, e) => Dispatch(context, thread, () => _handler(s, e));
     }
 
     /// <summary>
@@ -78,9 +82,9 @@ namespace Usuals
       return ReferenceEquals(sender, _expected) ? sender : null;
     }
 
-    private static void Dispatch(SynchronizationContext _context, Action _action)
+    private static void Dispatch(SynchronizationContext _context, int _thread, Action _action)
     {
-      if (_context == null || _context == SynchronizationContext.Current)
+      if (_context == null || _thread == Environment.CurrentManagedThreadId)
       {
         _action();
       }
