@@ -35,6 +35,14 @@ namespace VM.Tests
 
   public class GalleryTests
   {
+    private class FolderChoice : VM.Services_UI.ISelectFolder
+    {
+      public FolderChoice(string _path) { mPath = _path; }
+      public string GetFolderPath(string _initial_directory) => mPath;
+      public void FoldersAreDuplicated() { }
+      private readonly string mPath;
+    }
+
     [Fact]
     public async Task APopulatedPatientFillsTheGalleryLists()
     {
@@ -140,6 +148,12 @@ namespace VM.Tests
       manager.SelectionToggle(patient);
       Assert.Equal((SelectionStates_VM.SELECTED, SelectionStates_VM.SELECTED), (manager.GetSelectionState(patient), manager.GetSelectionState(plan)));
       Assert.Equal(1, manager.SelectedPlansCount);
+
+      var action = new ExportAction();
+      new Export(manager).Execute(new FolderChoice(fixture.Temp.Sub("out")), null, "Unknown", out string out_path, new ExportDBL(), null, action);
+      for (int i = 0; i < 500 && action.StatusInformation.Count == 0; i++) System.Threading.Thread.Sleep(10);
+      Assert.Equal(new[] { "CT10.dcm", "CT11.dcm", "CT12.dcm", "RP.dcm" },
+        Directory.GetFiles(Path.Combine(out_path, "Doe_John")).Select(Path.GetFileName).OrderBy(name => name));
 
       manager.SelectionToggle(plan);
       Assert.Equal((SelectionStates_VM.PARTIALLY_SELECTED, SelectionStates_VM.UNSELECTED), (manager.GetSelectionState(patient), manager.GetSelectionState(plan)));
