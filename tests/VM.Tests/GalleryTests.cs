@@ -134,7 +134,7 @@ namespace VM.Tests
     }
 
     [Fact]
-    public async Task TheLegacySelectionSelectsAPatientsTreeAndReportsPartialStates()
+    public async Task TheLegacySelectionSelectsAPatientsTreeExportsItAndReportsPartialStates()
     {
       using var fixture = new GalleryFixture();
       var files = new TestPatient(fixture.Temp.Sub("data"));
