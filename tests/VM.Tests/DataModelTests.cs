@@ -28,7 +28,7 @@ namespace VM.Tests
       var plan = Assert.Single(data_model.Plans);
       var series = Assert.Single(data_model.SeriesList);
       var structure_set = Assert.Single(data_model.StructureSets);
-      Assert.Equal(new object[] { series, structure_set, plan }.OrderBy(o => o.GetHashCode()), added.OrderBy(o => o.GetHashCode()));
+      Assert.True(new HashSet<object> { series, structure_set, plan }.SetEquals(added) && added.Count == 3);
       Assert.Same(patient, plan.Patient);
       Assert.Equal(CompletenessStateType.COMPLETE, plan.CompletenessStateInterface.CompletenessState);
       Assert.Equal(("Prostate", "Plan1", "CURATIVE"), (plan.Name, plan.Label, plan.PlanIntent));

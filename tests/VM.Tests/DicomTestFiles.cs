@@ -279,3 +279,49 @@ namespace VM.Tests
     }
   }
 }
+
+namespace VM.Tests
+{
+  /// <summary>
+  /// A thread with a synchronization context that runs what is posted to it one after the other,
+  /// as the UI thread does: async view-model code started here continues here.
+  /// </summary>
+  public class UiThread : System.Threading.SynchronizationContext, IDisposable
+  {
+    public UiThread()
+    {
+      mThread = new System.Threading.Thread(() =>
+      {
+        SetSynchronizationContext(this);
+        foreach (var work in mQueue.GetConsumingEnumerable())
+        {
+          work();
+        }
+      }) { IsBackground = true };
+      mThread.Start();
+    }
+
+    public override void Post(System.Threading.SendOrPostCallback _callback, object _state)
+    {
+      mQueue.Add(() => _callback(_state));
+    }
+
+    /// <summary>
+    /// Runs the function there and waits for its result.
+    /// </summary>
+    public T Run<T>(Func<T> _function)
+    {
+      var result = new System.Threading.Tasks.TaskCompletionSource<T>();
+      mQueue.Add(() => result.SetResult(_function()));
+      return result.Task.Result;
+    }
+
+    public void Dispose()
+    {
+      mQueue.CompleteAdding();
+    }
+
+    private readonly System.Collections.Concurrent.BlockingCollection<Action> mQueue = new System.Collections.Concurrent.BlockingCollection<Action>();
+    private readonly System.Threading.Thread mThread;
+  }
+}

@@ -55,14 +55,15 @@ namespace VM.Tests
       var patient = new SelectionItem(patient_id, NodeType.Patient, patient_id);
       var lone_series = new SelectionItem(data_model.SeriesList.Single(s => s.SeriesNumber == 4).DbID, NodeType.Series, patient_id);
 
-      manager.SelectionToggle(patient);
-      WaitUntil(() => manager.SelectedList.Count == 9);
-      Assert.Equal((1, 3, true), (manager.SelectedPlansCount, manager.SelectedOtherObjectsCount, manager.IsAnySelection));
+      // Selection runs on a UI-like thread, where its async continuations come back in turn.
+      using var ui = new UiThread();
+      ui.Run(() => { manager.SelectionToggle(patient); return 0; });
+      WaitUntil(() => ui.Run(() => manager.SelectedList.Count) == 9);
+      Assert.Equal((1, 3, true), ui.Run(() => (manager.SelectedPlansCount, manager.SelectedOtherObjectsCount, manager.IsAnySelection)));
 
-      manager.SelectionToggle(lone_series);
-      WaitUntil(() => !manager.IsSelected(patient));
-      Assert.Equal(SelectionStates_VM.PARTIALLY_SELECTED, manager.GetSelectionState(patient));
-      Assert.Equal(2, manager.SelectedOtherObjectsCount);
+      ui.Run(() => { manager.SelectionToggle(lone_series); return 0; });
+      WaitUntil(() => ui.Run(() => !manager.IsSelected(patient)));
+      Assert.Equal((SelectionStates_VM.PARTIALLY_SELECTED, 2), ui.Run(() => (manager.GetSelectionState(patient), manager.SelectedOtherObjectsCount)));
 
       var export = new Export(manager);
       var action = new ExportAction();
@@ -74,9 +75,8 @@ namespace VM.Tests
         Directory.GetFiles(Path.Combine(out_path, "Doe_John")).Select(Path.GetFileName).OrderBy(name => name));
       Assert.Equal((7, 7), (action.ProgressState, action.ProgressMax));
 
-      manager.SelectAll(false, null);
-      Assert.False(manager.IsAnySelection);
-      Assert.Empty(manager.SelectedList);
+      ui.Run(() => { manager.SelectAll(false, null); return 0; });
+      Assert.Equal((false, 0), ui.Run(() => (manager.IsAnySelection, manager.SelectedList.Count)));
     }
 
     [Fact]
