@@ -1,6 +1,5 @@
 using BL;
 using BLCommon;
-using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;

@@ -373,7 +373,7 @@ namespace VM
             UpdateNumberOfObjects(DataObject);
             UpdateDisplayDateTime(_e.ObjectAdded);
 
-            // Is our element not ok? Then we need to register it.
+            // Is our element not complete? Then we need to register it.
             if (_e.ObjectAdded.CompletenessStateInterface.CompletenessState != CompletenessStateType.COMPLETE)
             {
                 _e.ObjectAdded.CompletenessStateInterface.PropertyChanged += mCompletenessStatePropertyChanged;

@@ -30,7 +30,7 @@ namespace VM
         public static ObservableCollection<SortRule_VM> GetSortRulesList()
         {
             ObservableCollection<SortRule_VM> rules_list = new ObservableCollection<SortRule_VM>();
-            // Builds one rule per enum value in declaration order. Patient_Name starts descending;
+            // Builds one rule per enum value in declaration order. PatientName starts descending;
             // all other rules keep the default SortDirection.
             foreach (var item in Enum.GetValues(typeof(PatientSortRule)))
             {

@@ -64,16 +64,24 @@ namespace BL
     }
 
     /// <summary>
-    /// Area of a planar polygon (shoelace formula on the projection along the normal).
+    /// Twice the vector area of a planar polygon: along its normal, as long as twice its area.
     /// </summary>
-    public static double PolygonArea(IList<Point3D> _points, Vector3D _normal)
+    public static Vector3D AreaVector(IList<Point3D> _points)
     {
       var sum = new Vector3D(0, 0, 0);
       for (int i = 0; i < _points.Count; i++)
       {
         sum += _points[i].ToVector3D().CrossProduct(_points[(i + 1) % _points.Count].ToVector3D());
       }
-      return Math.Abs(sum.DotProduct(_normal)) / 2;
+      return sum;
+    }
+
+    /// <summary>
+    /// Area of a planar polygon (shoelace formula on the projection along the normal).
+    /// </summary>
+    public static double PolygonArea(IList<Point3D> _points, Vector3D _normal)
+    {
+      return Math.Abs(AreaVector(_points).DotProduct(_normal)) / 2;
     }
   }
 }

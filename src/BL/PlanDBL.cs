@@ -22,14 +22,11 @@ namespace BL
     {
       mDataModel = _data_model;
       mIsolineSetupDM = _isoline_setup_dm;
-      if (_data_model != null)
+      _data_model.PlanAdded += (s, e) =>
       {
-        _data_model.PlanAdded += (s, e) =>
-        {
-          e.ObjectAdded.DoseAdded += (sender, args) => DoseInitialized?.Invoke(this, new PlanDataUpdatedEventArgs((IPlan)sender));
-          e.ObjectAdded.DoseRemoved += (sender, args) => DoseInitialized?.Invoke(this, new PlanDataUpdatedEventArgs((IPlan)sender));
-        };
-      }
+        e.ObjectAdded.DoseAdded += (sender, args) => DoseInitialized?.Invoke(this, new PlanDataUpdatedEventArgs((IPlan)sender));
+        e.ObjectAdded.DoseRemoved += (sender, args) => DoseInitialized?.Invoke(this, new PlanDataUpdatedEventArgs((IPlan)sender));
+      };
     }
 
     public event EventHandler<PlanDataUpdatedEventArgs> DataUpdated;
@@ -75,7 +72,7 @@ namespace BL
         return series;
       }
       IFrameOfReference frame_of_reference = structure_set?.FOR ?? DoseGrid.FromPlan(_plan)?.FOR;
-      return mDataModel?.SeriesList.FirstOrDefault(s => s.Patient == _plan.Patient && frame_of_reference != null && s.FOR == frame_of_reference);
+      return mDataModel.SeriesList.FirstOrDefault(s => s.Patient == _plan.Patient && frame_of_reference != null && s.FOR == frame_of_reference);
     }
     #endregion Plan states
 

@@ -28,7 +28,7 @@ namespace BL
 
     public PointCollection[] TransformContours(CoordinateSystem _coordinate_system, IEnumerable<IContour> _contours)
     {
-      return _contours.Select(contour => ToPointCollection(_coordinate_system, ((Contour)contour).Points, contour is Contour c && c.GeometricType == "CLOSED_PLANAR")).ToArray();
+      return _contours.Cast<Contour>().Select(contour => ToPointCollection(_coordinate_system, contour.Points, contour.GeometricType == "CLOSED_PLANAR")).ToArray();
     }
 
     /// <summary>
@@ -93,12 +93,7 @@ namespace BL
       {
         return new List<List<Contour>>();
       }
-      var first = closed[0].Points;
-      Vector3D sum = new Vector3D(0, 0, 0);
-      for (int i = 0; i < first.Count; i++)
-      {
-        sum += first[i].ToVector3D().CrossProduct(first[(i + 1) % first.Count].ToVector3D());
-      }
+      Vector3D sum = Geometry.AreaVector(closed[0].Points);
       Vector3D normal = sum.Length > 0 ? sum.Normalize().ToVector3D() : _normal;
       _normal = normal;
       var slices = closed.GroupBy(contour => Math.Round(contour.Points[0].ToVector3D().DotProduct(normal), 2)).OrderBy(group => group.Key).ToList();

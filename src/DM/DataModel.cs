@@ -53,8 +53,6 @@ namespace DM
     public IReadOnlyList<Plan> Plans { get { lock (mLock) { return mPlans.Values.ToList(); } } }
     public IReadOnlyList<Series> SeriesList { get { lock (mLock) { return mSeries.Values.ToList(); } } }
     public IReadOnlyList<StructureSet> StructureSets { get { lock (mLock) { return mStructureSets.Values.ToList(); } } }
-    public IReadOnlyList<Dose> Doses { get { lock (mLock) { return mDoses.Values.ToList(); } } }
-    public IReadOnlyList<RTImage> RTImages { get { lock (mLock) { return mRTImages.Values.ToList(); } } }
 
     /// <summary>
     /// The object with that id, or null.
@@ -311,6 +309,24 @@ namespace DM
       return plan;
     }
 
+    /// <summary>
+    /// The plan that a dose or an RT image refers to, created as a STUB (and announced) when it
+    /// has not been read yet; null without a reference.
+    /// </summary>
+    private Plan GetReferencedPlan(string _uid, Patient _patient)
+    {
+      if (_uid == null)
+      {
+        return null;
+      }
+      Plan plan = GetPlan(_uid, _patient, out bool created);
+      if (created)
+      {
+        PlanAdded?.Invoke(this, new AddedEventArgs<IPlan>(plan));
+      }
+      return plan;
+    }
+
     private Plan AddPlan(DicomDataset _dataset, Patient _patient)
     {
       string uid = _dataset.GetString(DicomTags.SOPInstanceUID);
@@ -381,18 +397,18 @@ namespace DM
       return plan;
     }
 
-    private static BeamTechniqueType GetBeamTechnique(DicomDataset _beam)
+    private static VM.BeamTechniqueType_VM GetBeamTechnique(DicomDataset _beam)
     {
       string rotation = _beam.GetSequence(DicomTags.ControlPointSequence).Select(point => point.GetString(DicomTags.GantryRotationDirection)).FirstOrDefault();
       bool rotating = rotation == "CW" || rotation == "CC";
       switch (_beam.GetString(DicomTags.BeamType))
       {
         case "STATIC":
-          return rotating ? BeamTechniqueType.ARC : BeamTechniqueType.STATIC;
+          return rotating ? VM.BeamTechniqueType_VM.ARC : VM.BeamTechniqueType_VM.STATIC;
         case "DYNAMIC":
-          return rotating ? BeamTechniqueType.VMAT : BeamTechniqueType.IMRT;
+          return rotating ? VM.BeamTechniqueType_VM.VMAT : VM.BeamTechniqueType_VM.IMRT;
         default:
-          return BeamTechniqueType.UNKNOWN;
+          return VM.BeamTechniqueType_VM.UNKNOWN;
       }
     }
 
@@ -512,11 +528,7 @@ namespace DM
       dose.DoseSummationType = Enum.TryParse(dataset.GetString(DicomTags.DoseSummationType), out SummationType summation) ? summation : SummationType.PLAN;
       dose.DoseUnits = Enum.TryParse(dataset.GetString(DicomTags.DoseUnits), out DoseUnits units) ? units : DoseUnits.none;
       dose.CreationDateTime = GetCreationDateTime(dataset);
-      dose.Position = dataset.GetDoubles(DicomTags.ImagePositionPatient);
-      dose.Orientation = dataset.GetDoubles(DicomTags.ImageOrientationPatient);
-      dose.PixelSpacing = dataset.GetDoubles(DicomTags.PixelSpacing);
-      dose.Rows = dataset.GetInt(DicomTags.Rows) ?? 0;
-      dose.Columns = dataset.GetInt(DicomTags.Columns) ?? 0;
+      dose.ReadGeometry(dataset);
       int frames = dataset.GetInt(DicomTags.NumberOfFrames) ?? 1;
       dose.FrameOffsets = dataset.GetDoubles(DicomTags.GridFrameOffsetVector);
       if (dose.FrameOffsets.Length != frames)
@@ -534,15 +546,8 @@ namespace DM
         .SelectMany(group => group.GetSequence(DicomTags.ReferencedBeamSequence))
         .Select(beam => beam.GetInt(DicomTags.ReferencedBeamNumber)).FirstOrDefault();
       string plan_uid = plan_reference?.GetString(DicomTags.ReferencedSOPInstanceUID);
-      if (plan_uid != null)
-      {
-        dose.Plan = GetPlan(plan_uid, _patient, out bool created);
-        if (created)
-        {
-          PlanAdded?.Invoke(this, new AddedEventArgs<IPlan>(dose.Plan));
-        }
-        dose.Plan.AddDose(dose);
-      }
+      dose.Plan = GetReferencedPlan(plan_uid, _patient);
+      dose.Plan?.AddDose(dose);
       return dose;
     }
 
@@ -579,15 +584,8 @@ namespace DM
       rt_image.CreationDateTime = GetCreationDateTime(_dataset);
       rt_image.ReferencedBeamNumber = _dataset.GetInt(DicomTags.ReferencedBeamNumber);
       string plan_uid = _dataset.GetSequence(DicomTags.ReferencedRTPlanSequence).Select(reference => reference.GetString(DicomTags.ReferencedSOPInstanceUID)).FirstOrDefault();
-      if (plan_uid != null)
-      {
-        rt_image.Plan = GetPlan(plan_uid, _patient, out bool created);
-        if (created)
-        {
-          PlanAdded?.Invoke(this, new AddedEventArgs<IPlan>(rt_image.Plan));
-        }
-        rt_image.Plan.AddRTImage(rt_image);
-      }
+      rt_image.Plan = GetReferencedPlan(plan_uid, _patient);
+      rt_image.Plan?.AddRTImage(rt_image);
       return rt_image;
     }
 
@@ -614,11 +612,7 @@ namespace DM
       image = image ?? Register(mImages, new Image(), uid);
       image.Series = series;
       image.CreationDateTime = GetCreationDateTime(dataset);
-      image.Position = dataset.GetDoubles(DicomTags.ImagePositionPatient);
-      image.Orientation = dataset.GetDoubles(DicomTags.ImageOrientationPatient);
-      image.PixelSpacing = dataset.GetDoubles(DicomTags.PixelSpacing);
-      image.Rows = dataset.GetInt(DicomTags.Rows) ?? 0;
-      image.Columns = dataset.GetInt(DicomTags.Columns) ?? 0;
+      image.ReadGeometry(dataset);
       image.BitsAllocated = dataset.GetInt(DicomTags.BitsAllocated) ?? 16;
       image.PixelRepresentation = dataset.GetInt(DicomTags.PixelRepresentation) ?? 0;
       image.RescaleSlope = dataset.GetDouble(DicomTags.RescaleSlope) ?? 1;

@@ -158,4 +158,38 @@ namespace DM
       PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(_property_name));
     }
   }
+
+  /// <summary>
+  /// The plane geometry of an image or of the frames of a dose grid.
+  /// </summary>
+  public abstract class PixelGrid : DataObject
+  {
+    /// <summary>
+    /// Patient position of the first transmitted pixel (mm).
+    /// </summary>
+    public double[] Position { get; set; }
+
+    /// <summary>
+    /// Direction cosines of the rows and of the columns.
+    /// </summary>
+    public double[] Orientation { get; set; }
+
+    /// <summary>
+    /// Distance between rows and between columns (mm).
+    /// </summary>
+    public double[] PixelSpacing { get; set; }
+
+    public int Rows { get; set; }
+
+    public int Columns { get; set; }
+
+    public void ReadGeometry(DicomDataset _dataset)
+    {
+      Position = _dataset.GetDoubles(DicomTags.ImagePositionPatient);
+      Orientation = _dataset.GetDoubles(DicomTags.ImageOrientationPatient);
+      PixelSpacing = _dataset.GetDoubles(DicomTags.PixelSpacing);
+      Rows = _dataset.GetInt(DicomTags.Rows) ?? 0;
+      Columns = _dataset.GetInt(DicomTags.Columns) ?? 0;
+    }
+  }
 }

@@ -5,7 +5,7 @@ namespace DM
   /// <summary>
   /// An RT Dose: its description and its dose grid, in dose units after grid scaling.
   /// </summary>
-  public class Dose : DataObject, IDose
+  public class Dose : PixelGrid, IDose
   {
     public Plan Plan { get; set; }
 
@@ -20,16 +20,6 @@ namespace DM
     public DoseUnits DoseUnits { get; set; }
 
     public DateTime? CreationDateTime { get; set; }
-
-    public double[] Position { get; set; }
-
-    public double[] Orientation { get; set; }
-
-    public double[] PixelSpacing { get; set; }
-
-    public int Rows { get; set; }
-
-    public int Columns { get; set; }
 
     /// <summary>
     /// Offsets of the frames along the normal of the grid (mm).

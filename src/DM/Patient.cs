@@ -40,17 +40,4 @@ namespace DM
 
     public DateTime? ReviewDateTime { get; set; }
   }
-
-  /// <summary>
-  /// Beam technique; the values match VM.BeamTechniqueType_VM.
-  /// </summary>
-  public enum BeamTechniqueType
-  {
-    UNDEFINED,
-    UNKNOWN,
-    STATIC,
-    ARC,
-    IMRT,
-    VMAT
-  }
 }

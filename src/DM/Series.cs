@@ -66,30 +66,11 @@ namespace DM
   /// <summary>
   /// One image of a series: its geometry and its stored pixels.
   /// </summary>
-  public class Image : DataObject, IImage
+  public class Image : PixelGrid, IImage
   {
     public Series Series { get; set; }
 
     public DateTime? CreationDateTime { get; set; }
-
-    /// <summary>
-    /// Patient position of the first transmitted pixel (mm).
-    /// </summary>
-    public double[] Position { get; set; }
-
-    /// <summary>
-    /// Direction cosines of the rows and of the columns.
-    /// </summary>
-    public double[] Orientation { get; set; }
-
-    /// <summary>
-    /// Distance between rows and between columns (mm).
-    /// </summary>
-    public double[] PixelSpacing { get; set; }
-
-    public int Rows { get; set; }
-
-    public int Columns { get; set; }
 
     public int BitsAllocated { get; set; }
 

@@ -58,22 +58,9 @@ namespace DM
 
     public Color Color { get; set; }
 
-    public double? Value
-    {
-      get { return mValue; }
-      set
-      {
-        if (value != mValue)
-        {
-          mValue = value;
-          PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Value)));
-        }
-      }
-    }
+    public double? Value { get; set; }
 
     public DoseUnits Units { get; set; }
-
-    private double? mValue;
   }
 
   /// <summary>

@@ -85,18 +85,10 @@ namespace DM
 
     public List<Contour> Contours { get; } = new List<Contour>();
 
-    public bool ContoursInitialized
-    {
-      get { return mContoursInitialized; }
-      set
-      {
-        if (value != mContoursInitialized)
-        {
-          mContoursInitialized = value;
-          PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ContoursInitialized)));
-        }
-      }
-    }
+    /// <summary>
+    /// The contours are read with the structure set, before the ROI is handed out.
+    /// </summary>
+    public bool ContoursInitialized { get; set; }
 
     /// <summary>
     /// Volume in cm³, null until it is calculated.
@@ -116,7 +108,6 @@ namespace DM
 
     public bool IsVolumeCalculated { get; set; }
 
-    private bool mContoursInitialized;
     private double? mVolume;
   }
 

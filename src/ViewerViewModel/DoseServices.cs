@@ -143,7 +143,7 @@ namespace VM.ViewerViewModel
 
     void UpdateShowDoseToFrameDistance()
     {
-      // The distance is only shown when live dose is active or a dose drawing mode other than None
+      // The distance is only shown when live dose is active or a dose drawing mode other than OFF
       // is selected.
       if (IsDoseToDisplay)
         ShowDoseToFrameDistance = LiveDoseActive || (DoseDrawing != DoseDrawing.OFF);

@@ -255,8 +255,8 @@ namespace VM.ViewerViewModel
 		}
 
 		/// <summary>
-		/// All isolines share one unit, or the result falls back to Relative. An empty list also
-		/// gives Relative.
+		/// All isolines share one unit, or the result falls back to RELATIVE. An empty list also
+		/// gives RELATIVE.
 		/// </summary>
 		private void UpdateDoseUnits()
 		{

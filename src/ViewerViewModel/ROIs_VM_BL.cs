@@ -72,7 +72,7 @@ namespace VM.ViewerViewModel
     }
 
     /// <summary>
-    /// Updates the selection flags for each group of ROIs: ROITypeGroup.Avoidance, ROITypeGroup.Target, All.
+    /// Updates the selection flags for each group of ROIs: ROITypeGroup.AVOIDANCE, ROITypeGroup.TARGET, All.
     /// </summary>
     public void UpdateSelectionGroupFlags(IROIs_VM _rois)
     {

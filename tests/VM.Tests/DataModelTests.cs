@@ -33,7 +33,7 @@ namespace VM.Tests
       Assert.Equal(CompletenessStateType.COMPLETE, plan.CompletenessStateInterface.CompletenessState);
       Assert.Equal(("Prostate", "Plan1", "CURATIVE"), (plan.Name, plan.Label, plan.PlanIntent));
       Assert.Equal((PlanType.EXTERNAL, ExternalSubtype.PHOTON), (plan.PlanType, plan.ExternalSubtype));
-      Assert.Equal(new[] { (int)BeamTechniqueType.STATIC, (int)BeamTechniqueType.VMAT }, plan.Beams.Select(beam => beam.BeamTechniqueType));
+      Assert.Equal(new[] { (int)BeamTechniqueType_VM.STATIC, (int)BeamTechniqueType_VM.VMAT }, plan.Beams.Select(beam => beam.BeamTechniqueType));
       Assert.Equal(NewBL.NewBL_ApprovalStatus.APPROVED, plan.ApprovalModule.ApprovalStatus);
       Assert.Same(structure_set, plan.StructureSet);
       var dose = (Dose)Assert.Single(plan.Doses);

@@ -325,3 +325,38 @@ namespace VM.Tests
     private readonly System.Threading.Thread mThread;
   }
 }
+
+namespace VM.Tests
+{
+  /// <summary>
+  /// The folder dialog answered by the test: a path, or null for a cancelled choice.
+  /// </summary>
+  public class FolderChoice : VM.Services_UI.ISelectFolder
+  {
+    public FolderChoice(string _path)
+    {
+      mPath = _path;
+    }
+
+    public string GetFolderPath(string _initial_directory) => mPath;
+
+    public void FoldersAreDuplicated() { }
+
+    private readonly string mPath;
+  }
+
+  public static class Wait
+  {
+    /// <summary>
+    /// Waits up to five seconds for work on other threads to reach the condition.
+    /// </summary>
+    public static void Until(Func<bool> _condition)
+    {
+      for (int i = 0; i < 500 && !_condition(); i++)
+      {
+        System.Threading.Thread.Sleep(10);
+      }
+      Xunit.Assert.True(_condition());
+    }
+  }
+}

@@ -35,13 +35,6 @@ namespace VM.Tests
 
   public class GalleryTests
   {
-    private class FolderChoice : VM.Services_UI.ISelectFolder
-    {
-      public FolderChoice(string _path) { mPath = _path; }
-      public string GetFolderPath(string _initial_directory) => mPath;
-      public void FoldersAreDuplicated() { }
-      private readonly string mPath;
-    }
 
     [Fact]
     public async Task APopulatedPatientFillsTheGalleryLists()
@@ -151,7 +144,7 @@ namespace VM.Tests
 
       var action = new ExportAction();
       new Export(manager).Execute(new FolderChoice(fixture.Temp.Sub("out")), null, "Unknown", out string out_path, new ExportDBL(), null, action);
-      for (int i = 0; i < 500 && action.StatusInformation.Count == 0; i++) System.Threading.Thread.Sleep(10);
+      Wait.Until(() => action.StatusInformation.Count > 0);
       Assert.Equal(new[] { "CT10.dcm", "CT11.dcm", "CT12.dcm", "RP.dcm" },
         Directory.GetFiles(Path.Combine(out_path, "Doe_John")).Select(Path.GetFileName).OrderBy(name => name));
 

@@ -13,22 +13,6 @@ namespace VM.Tests
 {
   public class NewBLTests
   {
-    private class FolderChoice : VM.Services_UI.ISelectFolder
-    {
-      public string Path;
-      public string GetFolderPath(string _initial_directory) => Path;
-      public void FoldersAreDuplicated() { }
-    }
-
-    private static void WaitUntil(Func<bool> _condition)
-    {
-      for (int i = 0; i < 500 && !_condition(); i++)
-      {
-        Thread.Sleep(10);
-      }
-      Assert.True(_condition());
-    }
-
     private static Task<T> Ask<T>(Action<Action<T>> _query)
     {
       var answer = new TaskCompletionSource<T>();
@@ -58,19 +42,19 @@ namespace VM.Tests
       // Selection runs on a UI-like thread, where its async continuations come back in turn.
       using var ui = new UiThread();
       ui.Run(() => { manager.SelectionToggle(patient); return 0; });
-      WaitUntil(() => ui.Run(() => manager.SelectedList.Count) == 9);
+      Wait.Until(() => ui.Run(() => manager.SelectedList.Count) == 9);
       Assert.Equal((1, 3, true), ui.Run(() => (manager.SelectedPlansCount, manager.SelectedOtherObjectsCount, manager.IsAnySelection)));
 
       ui.Run(() => { manager.SelectionToggle(lone_series); return 0; });
-      WaitUntil(() => ui.Run(() => !manager.IsSelected(patient)));
+      Wait.Until(() => ui.Run(() => !manager.IsSelected(patient)));
       Assert.Equal((SelectionStates_VM.PARTIALLY_SELECTED, 2), ui.Run(() => (manager.GetSelectionState(patient), manager.SelectedOtherObjectsCount)));
 
       var export = new Export(manager);
       var action = new ExportAction();
-      Assert.True(export.Execute(new FolderChoice { Path = null }, null, "Unknown", out string no_path, new ExportDBL(), new NewBL_Export(data_model), action));
+      Assert.True(export.Execute(new FolderChoice(null), null, "Unknown", out string no_path, new ExportDBL(), new NewBL_Export(data_model), action));
       Assert.Null(no_path);
-      Assert.True(export.Execute(new FolderChoice { Path = temp.Sub("out") }, null, "Unknown", out string out_path, new ExportDBL(), new NewBL_Export(data_model), action));
-      WaitUntil(() => action.StatusInformation.Count > 0 && !action.TaskInProgress);
+      Assert.True(export.Execute(new FolderChoice(temp.Sub("out")), null, "Unknown", out string out_path, new ExportDBL(), new NewBL_Export(data_model), action));
+      Wait.Until(() => action.StatusInformation.Count > 0 && !action.TaskInProgress);
       Assert.Equal(new[] { "CT00.dcm", "CT01.dcm", "CT02.dcm", "RD.dcm", "RI.dcm", "RP.dcm", "RS.dcm" },
         Directory.GetFiles(Path.Combine(out_path, "Doe_John")).Select(Path.GetFileName).OrderBy(name => name));
       Assert.Equal((7, 7), (action.ProgressState, action.ProgressMax));

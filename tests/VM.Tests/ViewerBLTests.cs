@@ -15,24 +15,16 @@ namespace VM.Tests
   /// </summary>
   public class ViewerBLTests
   {
-    private class Loaded : IDisposable
+    private class Loaded : GalleryFixture
     {
-      public TempFolder Temp = new TempFolder();
-      public SetupDM SetupDM;
-      public DataModel DataModel;
-      public DataFramework Framework;
       public DM.Plan Plan => DataModel.Plans.Single();
       public SeriesDBL SeriesDBL => (SeriesDBL)Framework.SeriesDBL;
       public PlanDBL PlanDBL => (PlanDBL)Framework.PlanDBL;
-      public void Dispose() => Temp.Dispose();
     }
 
     private static async Task<Loaded> Load(Action<TestPatient> _write)
     {
       var loaded = new Loaded();
-      loaded.SetupDM = new SetupDM(loaded.Temp.Sub("setup.json"));
-      loaded.DataModel = new DataModel(loaded.SetupDM);
-      loaded.Framework = new DataFramework(loaded.DataModel, loaded.SetupDM, new InitializingAction());
       _write(new TestPatient(loaded.Temp.Sub("data")));
       await loaded.DataModel.AddToDomainDM(new[] { loaded.Temp.Sub("data") });
       return loaded;
