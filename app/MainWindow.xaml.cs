@@ -23,11 +23,14 @@ namespace DicomViewer
         CollectionViewSource.GetDefaultView(list).Filter = item => Gallery.VisibilityManager.IsVisible(item);
       }
       Gallery.VisibilityManager.VisibilityChanged += (s, e) => Dispatcher.BeginInvoke(new System.Action(RefreshLists));
+      SortRules.ItemsSource = SortRule_VM.GetSortRulesList();
+      SortRules.DisplayMemberPath = nameof(SortRule_VM.Rule);
+      SortDirections.ItemsSource = System.Enum.GetValues(typeof(SortDirection));
     }
 
     private GalleryViewModel Gallery => App.Current.Gallery;
 
-    private System.Collections.IEnumerable[] GalleryLists => new System.Collections.IEnumerable[] { Gallery.PatientList, Gallery.PlanList, Gallery.ObjectList };
+    private System.Collections.IEnumerable[] GalleryLists => new System.Collections.IEnumerable[] { Gallery.PatientList, Gallery.PlanList, Gallery.ObjectList, Gallery.SeriesObjectList, Gallery.StructureSetObjectList };
 
     private void RefreshLists()
     {
@@ -76,6 +79,29 @@ namespace DicomViewer
     private void Export_Click(object _sender, RoutedEventArgs _e)
     {
       new Export(Gallery.SelectionManager).Execute(App.Current.SelectFolder, null, "Unknown", out string _, new ExportDBL(), App.Current.ExportBL, mExportAction);
+    }
+
+    /// <summary>
+    /// The chosen rule and its direction order the paged patient list.
+    /// </summary>
+    private void Sort_Changed(object _sender, SelectionChangedEventArgs _e)
+    {
+      if (SortRules.SelectedItem is SortRule_VM rule)
+      {
+        App.Current.PatientBL.SortRule = rule.Rule;
+        App.Current.PatientBL.SortDirection = rule.SortDirection;
+        Gallery.UpdatePatientsVirtualList();
+      }
+    }
+
+    private void ClearSelection_Click(object _sender, RoutedEventArgs _e)
+    {
+      Gallery.SelectionManager.SelectAll(false, null);
+    }
+
+    private void Window_Closed(object _sender, System.EventArgs _e)
+    {
+      Gallery.Release();
     }
 
     private void Folders_Click(object _sender, RoutedEventArgs _e)

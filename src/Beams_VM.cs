@@ -29,6 +29,7 @@ namespace VM
         mDataObject.PropertyChanged -= mPropertyChangedHandler;
         mDataObject = null;
       }
+      RemoveAll();
     }
 
     private void Plan_PropertyChanged(object _sender, PropertyChangedEventArgs _e)
@@ -39,9 +40,20 @@ namespace VM
       }
     }
 
+    /// <summary>
+    /// One at a time, so that each removal is announced.
+    /// </summary>
+    private void RemoveAll()
+    {
+      while (Beams.Count > 0)
+      {
+        Beams.RemoveAt(Beams.Count - 1);
+      }
+    }
+
     private void UpdateBeams()
     {
-      Beams.Clear();
+      RemoveAll();
       if (mDataObject.Beams == null)
       {
         return;

@@ -134,6 +134,7 @@ namespace VM
         public void UpdatePatientsVirtualList()
         {
             PatientsVirtualList?.UpdateCollection();
+            ForceCurrentPatientRefresh();
         }
         public ReadOnlyObservableCollection<object> ObjectList
         {
@@ -947,6 +948,7 @@ namespace VM
             this.VisibilityManager.AddVisibleList(NonPlanObjectList);
             this.VisibilityManager.AddVisibleList(SeriesObjectList);
             this.VisibilityManager.AddVisibleList(StructureSetObjectList);
+            this.VisibilityManager.AddVisibleList(ObjectList);
         }
         #endregion
 

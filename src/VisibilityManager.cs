@@ -229,6 +229,15 @@ namespace VM
         return IsSeriesPresentable(_object as Series_VM);
       else if (_object is StructureSet_VM)
         return IsStructureSetPresentable(_object as StructureSet_VM);
+      // The rows of the object list are presentable with the plan or patient objects they belong to.
+      else if (_object is Beam_VM)
+        return IsObjectPresentable((_object as Beam_VM).PatientObjects);
+      else if (_object is ApplicationSetup_VM)
+        return IsObjectPresentable((_object as ApplicationSetup_VM).PatientObjects);
+      else if (_object is ArtificialPlanChild_VM)
+        return IsObjectPresentable((_object as ArtificialPlanChild_VM).PatientObjects);
+      else if (_object is NonPlanObjectsContainer)
+        return IsObjectPresentable((_object as NonPlanObjectsContainer).PatientObjects);
       else 
         return false;
     }

@@ -16,11 +16,12 @@ namespace DM
   /// The loaded patients and their objects, filled from the DICOM files of the watched folders.
   /// Objects are linked by UIDs; each keeps the files it came from and leaves the model, with its
   /// removal event, when its last file goes. Population runs one request after the other on a
-  /// worker; the events are raised there.
+  /// worker; the events are raised there. A folder that is read is watched until it is no longer
+  /// wanted, and its changed files go through the same queue.
   /// </summary>
   public class DataModel : IDataModel
   {
-    public DataModel(ISetupDM _setup_dm)
+    public DataModel(SetupDM _setup_dm)
     {
       SetupDM = _setup_dm;
     }
@@ -41,7 +42,7 @@ namespace DM
     /// </summary>
     public event EventHandler<AddedEventArgs<string>> LoadingError;
 
-    public ISetupDM SetupDM { get; }
+    public SetupDM SetupDM { get; }
 
     /// <summary>
     /// Progress of the population (InitializingAction, LoadingAction).
@@ -78,20 +79,30 @@ namespace DM
     public Task AddToDomainDM(IEnumerable<string> _paths)
     {
       var paths = _paths.ToList();
-      return Enqueue(token => AddFiles(paths, token));
+      return Enqueue(token =>
+      {
+        Watch(paths);
+        AddFiles(paths, token);
+      });
     }
 
     /// <summary>
-    /// Drops the files below the paths as sources.
+    /// Stops watching the paths and drops the files below them as sources; the folders there
+    /// that were being locked are locked then.
     /// </summary>
     public Task DoNotWatchFolders(IEnumerable<string> _paths)
     {
       var paths = _paths.ToList();
-      return Enqueue(token => RemoveFiles(paths));
+      return Enqueue(token =>
+      {
+        RemoveFiles(paths);
+        var roots = paths.Select(Root).ToList();
+        SetupDM?.CompleteLocks(path => roots.Contains(Root(path)));
+      });
     }
 
     /// <summary>
-    /// Builds the model again from the unlocked watched folders.
+    /// Builds the model again from the unlocked watched folders and the predefined folder.
     /// </summary>
     public Task UpdateDomainDM()
     {
@@ -99,7 +110,14 @@ namespace DM
       {
         RemoveFiles(null);
         var folders = SetupDM?.FoldersToWatch?.Folders ?? Enumerable.Empty<IFolder>();
-        AddFiles(folders.Where(folder => folder.LockedState == LockedState.IS_UNLOCKED).Select(folder => folder.Path).ToList(), token);
+        var paths = folders.Where(folder => folder.LockedState == LockedState.IS_UNLOCKED).Select(folder => folder.Path).ToList();
+        if (!string.IsNullOrEmpty(SetupDM?.PredefinedFolderToWatch))
+        {
+          paths.Add(SetupDM.PredefinedFolderToWatch);
+        }
+        SetupDM?.CompleteLocks(path => true);
+        Watch(paths);
+        AddFiles(paths, token);
       });
     }
 
@@ -166,20 +184,72 @@ namespace DM
     }
 
     /// <summary>
-    /// Removes the files below the paths (all files for null) as sources.
+    /// Stops watching the paths (all for null) and removes the files below them as sources.
     /// </summary>
     private void RemoveFiles(List<string> _paths)
     {
-      var roots = _paths?.Select(path => Path.GetFullPath(path).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar).ToList();
+      var roots = _paths?.Select(Root).ToList();
       List<string> files;
       lock (mLock)
       {
+        foreach (var root in mWatchers.Keys.Where(watched => roots == null || roots.Any(root => watched.StartsWith(root, StringComparison.Ordinal))).ToList())
+        {
+          mWatchers[root].Dispose();
+          mWatchers.Remove(root);
+        }
         files = mFiles.Keys.Where(file => roots == null || roots.Any(root => file.StartsWith(root, StringComparison.Ordinal))).ToList();
       }
       foreach (var file in files)
       {
         RemoveFile(file);
       }
+    }
+
+    private static string Root(string _path)
+    {
+      return Path.GetFullPath(_path).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+    }
+
+    /// <summary>
+    /// Watches the folders among the paths, with their subfolders.
+    /// </summary>
+    private void Watch(List<string> _paths)
+    {
+      lock (mLock)
+      {
+        foreach (var path in _paths.Where(Directory.Exists).Where(path => !mWatchers.ContainsKey(Root(path))))
+        {
+          var watcher = new FileSystemWatcher(path) { IncludeSubdirectories = true };
+          watcher.Created += Watcher_Changed;
+          watcher.Changed += Watcher_Changed;
+          watcher.Deleted += Watcher_Changed;
+          watcher.Renamed += (s, e) =>
+          {
+            Watcher_Changed(s, new FileSystemEventArgs(WatcherChangeTypes.Deleted, Path.GetDirectoryName(e.OldFullPath), e.OldName));
+            Watcher_Changed(s, new FileSystemEventArgs(WatcherChangeTypes.Created, Path.GetDirectoryName(e.FullPath), e.Name));
+          };
+          watcher.EnableRaisingEvents = true;
+          mWatchers[Root(path)] = watcher;
+        }
+      }
+    }
+
+    /// <summary>
+    /// A file (or folder) that came, changed or went below a watched folder is read again.
+    /// </summary>
+    private void Watcher_Changed(object _sender, FileSystemEventArgs _e)
+    {
+      string path = Path.GetFullPath(_e.FullPath);
+      if (_e.ChangeType == WatcherChangeTypes.Changed && Directory.Exists(path))
+      {
+        return;
+      }
+      Enqueue(token =>
+      {
+        RemoveFile(path);
+        RemoveFiles(new List<string> { path });
+        AddFiles(new List<string> { path }, token);
+      });
     }
 
     private void RemoveFile(string _file)
@@ -257,7 +327,9 @@ namespace DM
     private T Register<T>(Dictionary<string, T> _map, T _object, string _uid) where T : DataObject
     {
       _object.UID = _uid;
-      _object.DbID = ++mLastID;
+      // An object read again keeps its id.
+      string key = typeof(T).Name + "|" + _uid;
+      _object.DbID = mIDs.TryGetValue(key, out long id) ? id : (mIDs[key] = ++mLastID);
       _map[_uid] = _object;
       mObjectsByID[_object.DbID] = _object;
       return _object;
@@ -713,6 +785,8 @@ namespace DM
     private Task mQueue = Task.CompletedTask;
     private CancellationTokenSource mCancellation = new CancellationTokenSource();
     private long mLastID;
+    private readonly Dictionary<string, long> mIDs = new Dictionary<string, long>();
+    private readonly Dictionary<string, FileSystemWatcher> mWatchers = new Dictionary<string, FileSystemWatcher>();
     private readonly Dictionary<string, DataObject> mFiles = new Dictionary<string, DataObject>();
     private readonly Dictionary<long, DataObject> mObjectsByID = new Dictionary<long, DataObject>();
     private readonly Dictionary<string, Patient> mPatients = new Dictionary<string, Patient>();

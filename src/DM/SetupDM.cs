@@ -21,12 +21,22 @@ namespace DM
 
     public string Path { get; set; }
 
-    public LockedState LockedState { get; set; }
+    public LockedState LockedState
+    {
+      get { return mLockedState; }
+      set
+      {
+        mLockedState = value;
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(LockedState)));
+      }
+    }
 
     /// <summary>
     /// UTC time the folder was locked, or null.
     /// </summary>
     public DateTime? LockedSince { get; set; }
+
+    private LockedState mLockedState;
   }
 
   public class Folders : IFolders
@@ -191,6 +201,24 @@ namespace DM
         Save();
       }
       FoldersToWatchUpdated?.Invoke(this, EventArgs.Empty);
+      PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(FoldersToWatch)));
+    }
+
+    /// <summary>
+    /// Called when the data model has taken the folders in: the folders being locked that it no
+    /// longer watches are locked now, and the folders are announced.
+    /// </summary>
+    public void CompleteLocks(Func<string, bool> _not_watched)
+    {
+      lock (mSettings)
+      {
+        var locked = mSettings.Folders.Where(folder => folder.LockedState == LockedState.IS_BEEING_LOCKED && _not_watched(folder.Path)).ToList();
+        locked.ForEach(folder => folder.LockedState = LockedState.IS_LOCKED);
+        if (locked.Count > 0)
+        {
+          Save();
+        }
+      }
       PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(FoldersToWatch)));
     }
 

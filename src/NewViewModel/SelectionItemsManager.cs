@@ -217,8 +217,8 @@ namespace VM.NewViewModel
       // the plan count.
       return _list.Where(item =>
         item.Type == NewBL.NodeType.StructureSet ||
-        item.Type == NewBL.NodeType.DoseDistribution ||
-        item.Type == NewBL.NodeType.ImageSet ||
+        item.Type == NewBL.NodeType.Dose ||
+        item.Type == NewBL.NodeType.Image ||
         item.Type == NewBL.NodeType.DoseVolumeHistogram ||
         item.Type == NewBL.NodeType.Series)
         .Distinct().Count();

@@ -97,5 +97,55 @@ namespace VM.Tests
       Assert.Equal(LockedState_VM.WILL_BE_UNLOCKED, folder.LockedState);
       Assert.Equal(DM.LockedState.IS_UNLOCKED, Folder_VM.ConvertLockedStateFromVmToDm(folder.LockedState));
     }
+
+    [Fact]
+    public async Task ALockCompletesAndCanBeUndoneWhichReadsTheFolderAgain()
+    {
+      using var temp = new TempFolder();
+      new TestPatient(temp.Sub("data")).WritePlan();
+      var setup_dm = new SetupDM(temp.Sub("setup.json"));
+      Apply(setup_dm, Info(temp.Sub("data")));
+      var data_model = new DataModel(setup_dm);
+      await data_model.UpdateDomainDM();
+      long plan_id = Assert.Single(data_model.Plans).DbID;
+
+      // The apply of a folder that will be locked, as Folders_VM makes it.
+      Apply(setup_dm, Info(temp.Sub("data"), LockedState.IS_BEEING_LOCKED));
+      await data_model.DoNotWatchFolders(new[] { temp.Sub("data") });
+      Assert.Equal(LockedState.IS_LOCKED, new SetupDM(temp.Sub("setup.json")).FoldersToWatch.Folders.Single().LockedState);
+      Assert.Empty(data_model.Plans);
+
+      var folders_bl = new FoldersBL(setup_dm);
+      folders_bl.CheckFoldersToWatch(new List<FolderInfo> { Info(temp.Sub("data")) }, out _, out _, out _, out var unlocked);
+      await data_model.AddToDomainDM(unlocked.Select(folder => folder.Path));
+      Assert.Equal(plan_id, Assert.Single(data_model.Plans).DbID);
+    }
+
+    [Fact]
+    public async Task WatchedAndPredefinedFoldersFollowTheirFilesUntilTheyAreNoLongerWatched()
+    {
+      using var temp = new TempFolder();
+      File.WriteAllText(temp.Sub("setup.json"), "{\"PredefinedFolderToWatch\": \"" + temp.Sub("predefined").Replace("\\", "\\\\") + "\"}");
+      new TestPatient(temp.Sub("predefined"), "P0").WriteCT();
+      Directory.CreateDirectory(temp.Sub("watched"));
+      var setup_dm = new SetupDM(temp.Sub("setup.json"));
+      Apply(setup_dm, Info(temp.Sub("watched")));
+      var data_model = new DataModel(setup_dm);
+      await data_model.UpdateDomainDM();
+      Assert.Equal("P0", Assert.Single(data_model.Patients).ID);
+
+      new TestPatient(temp.Sub("outside")).WritePlan();
+      string file = Directory.GetFiles(temp.Sub("outside")).Single();
+      File.Copy(file, Path.Combine(temp.Sub("watched"), "plan.dcm"));
+      Wait.Until(() => data_model.Plans.Count == 1);
+      File.Delete(Path.Combine(temp.Sub("watched"), "plan.dcm"));
+      Wait.Until(() => data_model.Plans.Count == 0);
+
+      await data_model.DoNotWatchFolders(new[] { temp.Sub("watched") });
+      File.Copy(file, Path.Combine(temp.Sub("watched"), "plan.dcm"));
+      System.Threading.Thread.Sleep(300);
+      await data_model.StopPopulation();
+      Assert.Empty(data_model.Plans);
+    }
   }
 }

@@ -56,6 +56,9 @@ namespace VM.Tests
       Assert.True(plan.HasFullDose && plan.HasRTImage);
       Assert.Equal("SS1", plan.StructureSet.Name);
       Assert.Equal(new[] { "AP", "Arc" }, gallery.ObjectList.OfType<Beam_VM>().Select(beam => beam.Name));
+      Assert.All(gallery.ObjectList, row => Assert.True(gallery.VisibilityManager.IsVisible(row)));
+      gallery.VisibilityManager.SetFilterText("nobody");
+      Assert.DoesNotContain(gallery.ObjectList, gallery.VisibilityManager.IsVisible);
       var lone_series = Assert.Single(gallery.SeriesObjectList);
       Assert.Equal((4, 3, CanOpenSeriesState_VM.SERIES_TO_OPEN), (lone_series.SeriesNumber, lone_series.NumberOfObjects, lone_series.CanOpenSeriesState));
       Assert.Empty(gallery.StructureSetObjectList);
@@ -69,19 +72,21 @@ namespace VM.Tests
       var files = new TestPatient(fixture.Temp.Sub("data"));
       files.WritePlan(_with_beams: false);
       files.WriteStructureSet();
+      new TestPatient(fixture.Temp.Sub("data/2"), "P2").WritePlan();
 
       await fixture.DataModel.AddToDomainDM(new[] { fixture.Temp.Sub("data") });
 
       var gallery = fixture.Gallery;
-      var plan = Assert.Single(gallery.PlanList);
+      var plan = gallery.PlanList.Single(p => p.Patient.ID == "P1");
       Assert.Contains(gallery.ObjectList, row => row is ArtificialPlanChild_VM);
+      Assert.Equal(2, gallery.ObjectList.OfType<Beam_VM>().Count());
       Assert.Equal((CanOpenPlanState_VM.PLAN_MISSING_IMAGES, ReferencedImagesState_VM.NOT_ALL_REFERENCED_IMAGES_LOADED), (plan.CanOpenPlanState, plan.ReferencedImagesState));
 
       await fixture.DataModel.DoNotWatchFolders(new[] { fixture.Temp.Sub("data") });
 
       Assert.Empty(gallery.PlanList);
       Assert.Empty(gallery.PatientList);
-      Assert.DoesNotContain(gallery.ObjectList, row => row is ArtificialPlanChild_VM);
+      Assert.Empty(gallery.ObjectList);
     }
 
     [Fact]
@@ -107,13 +112,14 @@ namespace VM.Tests
     }
 
     [Fact]
-    public void TheFolderHintAndTheInformationPanelFollowTheSettings()
+    public async Task TheFolderHintAndTheInformationPanelFollowTheSettings()
     {
       using var fixture = new GalleryFixture();
       var gallery = fixture.Gallery;
       var folders_bl = new FoldersBL(fixture.SetupDM);
 
-      folders_bl.ApplyFoldersToWatch(new System.Collections.Generic.List<FolderInfo>(), null, null, null);
+      // The start reads the watched folders: none yet.
+      await fixture.DataModel.UpdateDomainDM();
       Assert.True(gallery.HasNotFolderToWatch && gallery.DisplaySetupFolderHelp);
       folders_bl.ApplyFoldersToWatch(new System.Collections.Generic.List<FolderInfo> { new FolderInfo { Name = "F", Path = fixture.Temp.Path } }, null, null, null);
       Assert.False(gallery.HasNotFolderToWatch || gallery.DisplaySetupFolderHelp);

@@ -43,11 +43,11 @@ namespace VM.Tests
       using var ui = new UiThread();
       ui.Run(() => { manager.SelectionToggle(patient); return 0; });
       Wait.Until(() => ui.Run(() => manager.SelectedList.Count) == 9);
-      Assert.Equal((1, 3, true), ui.Run(() => (manager.SelectedPlansCount, manager.SelectedOtherObjectsCount, manager.IsAnySelection)));
+      Assert.Equal((1, 5, true), ui.Run(() => (manager.SelectedPlansCount, manager.SelectedOtherObjectsCount, manager.IsAnySelection)));
 
       ui.Run(() => { manager.SelectionToggle(lone_series); return 0; });
       Wait.Until(() => ui.Run(() => !manager.IsSelected(patient)));
-      Assert.Equal((SelectionStates_VM.PARTIALLY_SELECTED, 2), ui.Run(() => (manager.GetSelectionState(patient), manager.SelectedOtherObjectsCount)));
+      Assert.Equal((SelectionStates_VM.PARTIALLY_SELECTED, 4), ui.Run(() => (manager.GetSelectionState(patient), manager.SelectedOtherObjectsCount)));
 
       var export = new Export(manager);
       var action = new ExportAction();
@@ -90,6 +90,10 @@ namespace VM.Tests
       patients.SortRule = PatientSortRule.PatientID;
       patients.SortDirection = SortDirection.Descending;
       Assert.Equal(new[] { "D4", "C1", "B7" }, patients.GetFetchRange(0, 3).Select(p => p.PersonID));
+      // The rule offered for the name starts descending.
+      var by_name = SortRule_VM.GetSortRulesList().Single(rule => rule.Rule == PatientSortRule.PatientName);
+      (patients.SortRule, patients.SortDirection) = (by_name.Rule, by_name.SortDirection);
+      Assert.Equal(new[] { "Gamma^Gu", "Delta^Di" }, patients.GetFetchRange(0, 2).Select(p => p.Name));
     }
 
     [Fact]
