@@ -128,13 +128,15 @@ namespace DicomViewer
     #region DVH
     /// <summary>
     /// The DVH plot is drawn from the PlotModel with OxyPlot.SkiaSharp into an image that is drawn
-    /// again whenever the model is invalidated.
+    /// again whenever the model is invalidated. The window keeps the view, which the model holds
+    /// only weakly.
     /// </summary>
     private void AttachPlot()
     {
       if (Viewer.OxyPlotModel != null)
       {
-        ((IPlotModel)Viewer.OxyPlotModel).AttachPlotView(new ImagePlotView(Viewer.OxyPlotModel, RenderPlot));
+        mPlotView = new ImagePlotView(this);
+        ((IPlotModel)Viewer.OxyPlotModel).AttachPlotView(mPlotView);
       }
       RenderPlot();
     }
@@ -152,14 +154,15 @@ namespace DicomViewer
         return;
       }
       var model = Viewer.OxyPlotModel;
-      int width = (int)Math.Max(300, DvhImage.ActualWidth), height = (int)Math.Max(220, DvhImage.ActualHeight);
+      mPlotWidth = (int)Math.Max(300, DvhImage.ActualWidth);
+      mPlotHeight = (int)Math.Max(220, DvhImage.ActualHeight);
       if (model == null)
       {
         DvhImage.Source = null;
         return;
       }
       using var stream = new MemoryStream();
-      OxyPlot.SkiaSharp.PngExporter.Export(model, stream, width, height, 96);
+      OxyPlot.SkiaSharp.PngExporter.Export(model, stream, mPlotWidth, mPlotHeight, 96);
       stream.Position = 0;
       var bitmap = new BitmapImage();
       bitmap.BeginInit();
@@ -171,32 +174,99 @@ namespace DicomViewer
     }
 
     /// <summary>
-    /// The plot view that OxyPlot invalidates: it has the plot drawn again.
+    /// The mouse, wheel and key input of the DVH image goes to the viewer's plot controller, in
+    /// the coordinates of the drawn plot.
+    /// </summary>
+    private void DvhImage_MouseDown(object _sender, MouseButtonEventArgs _e)
+    {
+      DvhImage.Focus();
+      DvhImage.CaptureMouse();
+      Viewer.OxyPlotController?.HandleMouseDown(mPlotView, new OxyMouseDownEventArgs
+      {
+        ChangedButton = _e.ChangedButton == MouseButton.Left ? OxyMouseButton.Left : _e.ChangedButton == MouseButton.Right ? OxyMouseButton.Right : OxyMouseButton.Middle,
+        ClickCount = _e.ClickCount,
+        Position = PlotPosition(_e),
+        ModifierKeys = PlotModifierKeys()
+      });
+    }
+
+    private void DvhImage_MouseMove(object _sender, MouseEventArgs _e)
+    {
+      Viewer.OxyPlotController?.HandleMouseMove(mPlotView, new OxyMouseEventArgs { Position = PlotPosition(_e), ModifierKeys = PlotModifierKeys() });
+    }
+
+    private void DvhImage_MouseUp(object _sender, MouseButtonEventArgs _e)
+    {
+      Viewer.OxyPlotController?.HandleMouseUp(mPlotView, new OxyMouseEventArgs { Position = PlotPosition(_e), ModifierKeys = PlotModifierKeys() });
+      DvhImage.ReleaseMouseCapture();
+    }
+
+    private void DvhImage_MouseWheel(object _sender, MouseWheelEventArgs _e)
+    {
+      Viewer.OxyPlotController?.HandleMouseWheel(mPlotView, new OxyMouseWheelEventArgs { Delta = _e.Delta, Position = PlotPosition(_e), ModifierKeys = PlotModifierKeys() });
+    }
+
+    private void DvhImage_KeyDown(object _sender, KeyEventArgs _e)
+    {
+      if (Enum.TryParse(_e.Key.ToString(), out OxyKey key))
+      {
+        Viewer.OxyPlotController?.HandleKeyDown(mPlotView, new OxyKeyEventArgs { Key = key, ModifierKeys = PlotModifierKeys() });
+      }
+    }
+
+    private ScreenPoint PlotPosition(MouseEventArgs _e)
+    {
+      Point position = _e.GetPosition(DvhImage);
+      return new ScreenPoint(position.X * mPlotWidth / Math.Max(1, DvhImage.ActualWidth), position.Y * mPlotHeight / Math.Max(1, DvhImage.ActualHeight));
+    }
+
+    private static OxyModifierKeys PlotModifierKeys()
+    {
+      var keys = OxyModifierKeys.None;
+      if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control)) keys |= OxyModifierKeys.Control;
+      if (Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)) keys |= OxyModifierKeys.Shift;
+      if (Keyboard.Modifiers.HasFlag(ModifierKeys.Alt)) keys |= OxyModifierKeys.Alt;
+      return keys;
+    }
+
+    /// <summary>
+    /// The plot view that OxyPlot invalidates and its controller commands: the plot is drawn
+    /// again, the tracker text is shown under it, the zoom rectangle over it.
     /// </summary>
     private class ImagePlotView : IPlotView
     {
-      public ImagePlotView(PlotModel _model, Action _render)
+      public ImagePlotView(ViewerWindow _window)
       {
-        mModel = _model;
-        mRender = _render;
+        mWindow = _window;
       }
 
-      public PlotModel ActualModel => mModel;
-      Model IView.ActualModel => mModel;
-      public IPlotController ActualController => null;
-      IController IView.ActualController => null;
-      public OxyRect ClientArea => new OxyRect(0, 0, 300, 220);
-      public void HideTracker() { }
-      public void HideZoomRectangle() { }
-      public void InvalidatePlot(bool _update_data = true) { mRender(); }
-      public void SetClipboardText(string _text) { }
+      public PlotModel ActualModel => mWindow.Viewer.OxyPlotModel;
+      Model IView.ActualModel => ActualModel;
+      public IPlotController ActualController => mWindow.Viewer.OxyPlotController;
+      IController IView.ActualController => ActualController;
+      public OxyRect ClientArea => new OxyRect(0, 0, mWindow.mPlotWidth, mWindow.mPlotHeight);
+      public void HideTracker() { mWindow.DvhTracker.Text = ""; }
+      public void HideZoomRectangle() { mWindow.DvhZoomRectangle.Visibility = Visibility.Collapsed; }
+      public void InvalidatePlot(bool _update_data = true) { mWindow.RenderPlot(); }
+      public void SetClipboardText(string _text) { Clipboard.SetText(_text); }
       public void SetCursorType(OxyPlot.CursorType _cursor_type) { }
-      public void ShowTracker(TrackerHitResult _tracker_hit_result) { }
-      public void ShowZoomRectangle(OxyRect _rectangle) { }
+      public void ShowTracker(TrackerHitResult _tracker_hit_result) { mWindow.DvhTracker.Text = _tracker_hit_result?.Text ?? ""; }
 
-      private readonly PlotModel mModel;
-      private readonly Action mRender;
+      public void ShowZoomRectangle(OxyRect _rectangle)
+      {
+        double scale_x = mWindow.DvhImage.ActualWidth / mWindow.mPlotWidth, scale_y = mWindow.DvhImage.ActualHeight / mWindow.mPlotHeight;
+        Canvas.SetLeft(mWindow.DvhZoomRectangle, _rectangle.Left * scale_x);
+        Canvas.SetTop(mWindow.DvhZoomRectangle, _rectangle.Top * scale_y);
+        mWindow.DvhZoomRectangle.Width = _rectangle.Width * scale_x;
+        mWindow.DvhZoomRectangle.Height = _rectangle.Height * scale_y;
+        mWindow.DvhZoomRectangle.Visibility = Visibility.Visible;
+      }
+
+      private readonly ViewerWindow mWindow;
     }
+
+    private ImagePlotView mPlotView;
+    private int mPlotWidth = 300, mPlotHeight = 220;
     #endregion DVH
 
     private readonly PanCommand mPan;

@@ -248,22 +248,27 @@ namespace BL
     #region DVH
     /// <summary>
     /// True when the plan has dose and ROIs. Opening a plan asks this; the plan's DVHs are then
-    /// (re)added and calculated, after the viewer's current work, so that the DVH graph built
-    /// for the plan sees them arrive.
+    /// (re)added on the caller's thread, after its current work, so that the DVH graph built for
+    /// the plan is subscribed to each before it is calculated on a worker.
     /// </summary>
     public bool IsDvhAvailable(IPlan _plan)
     {
       bool available = GetGrid(_plan) != null && _plan.StructureSet?.ROIs?.Count > 0;
       if (available)
       {
+        SendOrPostCallback hand_over = _ =>
+        {
+          var dvhs = ReplaceDVHs((DM.Plan)_plan);
+          Task.Run(() => dvhs.ForEach(dvh => Calculate(dvh, GetGrid(_plan))));
+        };
         var context = SynchronizationContext.Current;
         if (context != null)
         {
-          context.Post(_ => Task.Run(() => CalculateDVHs((DM.Plan)_plan)), null);
+          context.Post(hand_over, null);
         }
         else
         {
-          Task.Run(() => CalculateDVHs((DM.Plan)_plan));
+          hand_over(null);
         }
       }
       return available;
@@ -275,16 +280,21 @@ namespace BL
     public void CalculateDVHs(DM.Plan _plan)
     {
       DoseGrid grid = GetGrid(_plan);
+      foreach (var dvh in ReplaceDVHs(_plan))
+      {
+        Calculate(dvh, grid);
+      }
+    }
+
+    private static List<DVH> ReplaceDVHs(DM.Plan _plan)
+    {
       foreach (var old in _plan.DVHs)
       {
         _plan.RemoveDVH(old);
       }
       var dvhs = _plan.StructureSet.ROIs.Select(roi => new DVH(roi)).ToList();
       dvhs.ForEach(_plan.AddDVH);
-      foreach (var dvh in dvhs)
-      {
-        Calculate(dvh, grid);
-      }
+      return dvhs;
     }
 
     /// <summary>

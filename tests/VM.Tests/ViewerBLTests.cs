@@ -193,20 +193,29 @@ namespace VM.Tests
       Assert.Equal(new[] { ptv }, statistics.GetRoisNotCoveredByDose(loaded.Plan));
     }
 
+    private class AllVisible : VM.ViewerViewModel.IDVHVisibilityProvider
+    {
+      public bool IsVisible(IDVH _dvh_dm) => true;
+      public bool IsHighlighted(IDVH _dvh_dm) => false;
+    }
+
     [Fact]
-    public async Task OpeningAPlanAddsItsDVHsAfterwards()
+    public async Task TheDVHGraphOfAnOpenedPlanGetsItsCurvesWhileTheUiThreadIsBusy()
     {
       using var loaded = await Load(files => files.WriteAll());
-      var added = new TaskCompletionSource<IDVH>();
-      loaded.Plan.DVHAdded += (s, e) => e.ObjectAdded.PropertyChanged += (sender, args) =>
+      using var ui = new UiThread();
+      // As ImageView_VM opens a plan: the DVH services ask for the DVHs, then the graph is built.
+      var graph = ui.Run(() =>
       {
-        if (((IDVH)sender).CalculationState == DVH_CALCULATION_STATE.SUCCESS) added.TrySetResult((IDVH)sender);
-      };
+        Assert.True(loaded.Framework.PlanDBL.IsDvhAvailable(loaded.Plan));
+        return new VM.ViewerViewModel.DVHGraph_VM(loaded.Plan, loaded.Framework.PlanDBL, null, new AllVisible(), loaded.Framework.DoseStatiscticsBL);
+      });
+      // The first slice is rendered while the calculation ends.
+      ui.Post(_ => System.Threading.Thread.Sleep(1000), null);
 
-      Assert.True(loaded.Framework.PlanDBL.IsDvhAvailable(loaded.Plan));
-
-      Assert.Same(added.Task, await Task.WhenAny(added.Task, Task.Delay(5000)));
-      Assert.NotNull(added.Task.Result.CumulativeHistogram);
+      Wait.Until(() => ui.Run(() => graph.AllDvhsAvailable));
+      Assert.Equal(loaded.Plan.DVHs.Count(dvh => dvh.CalculationState == DVH_CALCULATION_STATE.SUCCESS), ui.Run(() => graph.DVHSeries.Count));
+      Assert.NotEmpty(graph.DVHSeries);
     }
   }
 }
