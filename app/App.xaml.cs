@@ -138,5 +138,25 @@ namespace DicomViewer
       Gallery.SetOpenedPlan(_plan);
       new ViewerWindow(viewer) { Owner = MainWindow }.Show();
     }
+
+    /// <summary>
+    /// Opens a series in the viewer without a plan; a series of the patient tree marks its
+    /// patient as opened.
+    /// </summary>
+    public void OpenSeries(long _db_id, PatientVM _patient)
+    {
+      if (!(DataModel.GetObject(_db_id) is ISeries series))
+      {
+        return;
+      }
+      var viewer = new ImageView_VM(Framework, new ROIs_VM_BL(), new UnitsConverter_VM(), Gallery);
+      viewer.CurrentSeries = series;
+      if (_patient != null)
+      {
+        Gallery.SetOpenedPatient(_patient);
+        Gallery.SetOpenedPlan(null);
+      }
+      new ViewerWindow(viewer) { Owner = MainWindow }.Show();
+    }
   }
 }

@@ -76,6 +76,15 @@ namespace DicomViewer
       }
     }
 
+    private void OpenSeries_Click(object _sender, RoutedEventArgs _e)
+    {
+      switch (((FrameworkElement)_sender).DataContext)
+      {
+        case SeriesVM series: App.Current.OpenSeries(series.DbID, series.Patient); break;
+        case Series_VM series: App.Current.OpenSeries(((DM.DataObject)series.DataObject).DbID, null); break;
+      }
+    }
+
     private void Export_Click(object _sender, RoutedEventArgs _e)
     {
       new Export(Gallery.SelectionManager).Execute(App.Current.SelectFolder, null, "Unknown", out string _, new ExportDBL(), App.Current.ExportBL, mExportAction);

@@ -38,6 +38,10 @@ namespace DicomViewer
     private void ViewPort_SizeChanged(object _sender, SizeChangedEventArgs _e)
     {
       Viewer.SetViewPort(ViewPort.ActualWidth, ViewPort.ActualHeight);
+      // The zoom buttons zoom about the centre of the image view.
+      var center = new Point(ViewPort.ActualWidth / 2, ViewPort.ActualHeight / 2);
+      ((ZoomInCommand)Resources["ZoomIn"]).ZoomCenter = center;
+      ((ZoomOutCommand)Resources["ZoomOut"]).ZoomCenter = center;
     }
 
     /// <summary>
@@ -84,8 +88,10 @@ namespace DicomViewer
       }
       if (Viewer.CoordinateSystemServices != null && Viewer.DoseServices != null)
       {
-        Viewer.DoseServices.GetDoseValue(Viewer.CoordinateSystemServices.TransformImagePointToPatientCS(position), out double? dose, out DM.DoseUnits? units);
+        var patient_position = Viewer.CoordinateSystemServices.TransformImagePointToPatientCS(position);
+        Viewer.DoseServices.GetDoseValue(patient_position, out double? dose, out DM.DoseUnits? units);
         DoseText.Text = dose == null ? "" : $"Dose {dose:0.###} {Viewer.UnitsConverter.DoseUnitsToString(units)}";
+        (App.Current.Framework.PlanDBL as BL.PlanDBL)?.UpdateLiveIsoline(Viewer.DoseServices.LiveDoseActive, Viewer.Plan, patient_position, Viewer.CurrentSeries?.FOR);
       }
       var elements = Viewer.ElementManager.GetElementsAtPosition(position, 3).ToList();
       Viewer.ElementManager.HighlightElements(elements);
@@ -97,6 +103,11 @@ namespace DicomViewer
     private void ViewPort_MouseLeave(object _sender, MouseEventArgs _e)
     {
       Viewer.ToolTip.IsToolTipVisible = false;
+    }
+
+    private void ROIsVisible_Click(object _sender, RoutedEventArgs _e)
+    {
+      Viewer.ROIServices.ChangeROIsVisibility(ROIsVisibleBox.IsChecked == true);
     }
 
     private void Frame_Changed(object _sender, RoutedPropertyChangedEventArgs<double> _e)

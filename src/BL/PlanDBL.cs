@@ -231,12 +231,33 @@ namespace BL
     }
 
     /// <summary>
+    /// While the live dose is on, the live isoline runs through the dose at the position, in the
+    /// units of the isodose levels; otherwise, and outside the dose, it has no value.
+    /// </summary>
+    public void UpdateLiveIsoline(bool _active, IPlan _plan, Point3D? _position, IFrameOfReference _for)
+    {
+      if (mIsolineSetupDM?.LiveIsoline is IsolineDM live)
+      {
+        DoseGrid grid = GetGrid(_plan);
+        double? dose = _active && _position != null ? GetPlanDoseValue(_position.Value, _for, _plan) : null;
+        DoseUnits level_units = LevelUnits();
+        live.Units = level_units;
+        live.Value = dose == null || grid == null ? null : level_units == grid.Units ? dose : level_units == DoseUnits.RELATIVE ? dose / grid.Max * 100 : null;
+      }
+    }
+
+    private DoseUnits LevelUnits()
+    {
+      var units = mIsolineSetupDM?.IsolinesList.Select(isoline => isoline.Units).Distinct().ToList();
+      return units?.Count == 1 ? units[0] : DoseUnits.RELATIVE;
+    }
+
+    /// <summary>
     /// A level in the dose units of the grid: relative levels are percent of the maximum dose.
     /// </summary>
     private double? ToDoseUnits(DoseGrid _grid, double _value)
     {
-      var units = mIsolineSetupDM?.IsolinesList.Select(isoline => isoline.Units).Distinct().ToList();
-      DoseUnits level_units = units?.Count == 1 ? units[0] : DoseUnits.RELATIVE;
+      DoseUnits level_units = LevelUnits();
       if (level_units == _grid.Units)
       {
         return _value;

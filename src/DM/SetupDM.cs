@@ -68,9 +68,19 @@ namespace DM
 
     public Color Color { get; set; }
 
-    public double? Value { get; set; }
+    public double? Value
+    {
+      get { return mValue; }
+      set
+      {
+        mValue = value;
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Value)));
+      }
+    }
 
     public DoseUnits Units { get; set; }
+
+    private double? mValue;
   }
 
   /// <summary>

@@ -699,6 +699,10 @@ namespace VM.ViewerViewModel {
 
       // The dose image is refreshed even while the base image is still loading.
       UpdateDoseImage(combined_tranformation);
+      // The isolines are drawn only in the modes that include them.
+      foreach(var isoline in Isolines?.IsolineList ?? Enumerable.Empty<IIsoline_VM>()) {
+        isoline.Visibility = DoseServices.DoseDrawing == DoseDrawing.ISOLINES || DoseServices.DoseDrawing == DoseDrawing.ISOLINES_ISOSHADES ? Visibility.Visible : Visibility.Collapsed;
+      }
       DoseServices.UpdateDistanceToDoseFrame(combined_tranformation);
 
       UpdateImageViewStatus(error_code);

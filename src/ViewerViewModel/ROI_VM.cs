@@ -43,6 +43,7 @@ namespace VM.ViewerViewModel
       // Update runs last, after every dependency and the polyline element are set, because it
       // reads StructuresetDBL, ImageViewProperties and ROIServices.
       LineThickness = 1;
+      UpdateCurrentContourDM();
       Update(DataObject);
     }
 

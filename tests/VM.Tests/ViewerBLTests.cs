@@ -141,6 +141,27 @@ namespace VM.Tests
     }
 
     [Fact]
+    public async Task TheLiveIsolineRunsThroughTheDoseUnderTheMouseWhileLiveDoseIsOn()
+    {
+      using var loaded = await Load(files => files.WriteAll());
+      var frame_of_reference = loaded.DataModel.SeriesList.Single().FOR;
+      var live = loaded.Framework.IsolineSetupDM.LiveIsoline;
+      int changes = 0;
+      live.PropertyChanged += (s, e) => changes += e.PropertyName == nameof(IIsolineDM.Value) ? 1 : 0;
+      var point = new Point3D(3, 1, 2);
+
+      loaded.PlanDBL.UpdateLiveIsoline(true, loaded.Plan, point, frame_of_reference);
+
+      // The isodose levels are relative: 13 Gy of the 24 Gy maximum.
+      Assert.Equal((13.0 / 24 * 100, 1), (live.Value.Value, changes));
+      var isobars = loaded.PlanDBL.GetIsobars(loaded.Plan, View(AxialAt(2)), frame_of_reference, new List<double> { live.Value.Value });
+      Assert.Contains(isobars.SelectMany(isobar => isobar.Points), p => (p - point).Length < 0.5);
+
+      loaded.PlanDBL.UpdateLiveIsoline(false, loaded.Plan, point, frame_of_reference);
+      Assert.Null(live.Value);
+    }
+
+    [Fact]
     public async Task ROIsHaveContoursInTheirPlanesATypeGroupAndAVolume()
     {
       using var loaded = await Load(files => files.WriteAll());
