@@ -240,9 +240,15 @@ namespace BL
       {
         DoseGrid grid = GetGrid(_plan);
         double? dose = _active && _position != null ? GetPlanDoseValue(_position.Value, _for, _plan) : null;
-        DoseUnits level_units = LevelUnits();
-        live.Units = level_units;
-        live.Value = dose == null || grid == null ? null : level_units == grid.Units ? dose : level_units == DoseUnits.RELATIVE ? dose / grid.Max * 100 : null;
+        live.Units = LevelUnits();
+        if (dose == null || grid == null || live.Units == grid.Units)
+        {
+          live.Value = dose;
+        }
+        else
+        {
+          live.Value = live.Units == DoseUnits.RELATIVE ? dose / grid.Max * 100 : null;
+        }
       }
     }
 
@@ -280,7 +286,8 @@ namespace BL
         SendOrPostCallback hand_over = _ =>
         {
           var dvhs = ReplaceDVHs((DM.Plan)_plan);
-          Task.Run(() => dvhs.ForEach(dvh => Calculate(dvh, GetGrid(_plan))));
+          DoseGrid grid = GetGrid(_plan);
+          Task.Run(() => dvhs.ForEach(dvh => Calculate(dvh, grid)));
         };
         var context = SynchronizationContext.Current;
         if (context != null)
@@ -301,10 +308,7 @@ namespace BL
     public void CalculateDVHs(DM.Plan _plan)
     {
       DoseGrid grid = GetGrid(_plan);
-      foreach (var dvh in ReplaceDVHs(_plan))
-      {
-        Calculate(dvh, grid);
-      }
+      ReplaceDVHs(_plan).ForEach(dvh => Calculate(dvh, grid));
     }
 
     private static List<DVH> ReplaceDVHs(DM.Plan _plan)

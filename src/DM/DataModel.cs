@@ -220,14 +220,11 @@ namespace DM
         foreach (var path in _paths.Where(Directory.Exists).Where(path => !mWatchers.ContainsKey(Root(path))))
         {
           var watcher = new FileSystemWatcher(path) { IncludeSubdirectories = true };
-          watcher.Created += Watcher_Changed;
-          watcher.Changed += Watcher_Changed;
-          watcher.Deleted += Watcher_Changed;
-          watcher.Renamed += (s, e) =>
-          {
-            Watcher_Changed(s, new FileSystemEventArgs(WatcherChangeTypes.Deleted, Path.GetDirectoryName(e.OldFullPath), e.OldName));
-            Watcher_Changed(s, new FileSystemEventArgs(WatcherChangeTypes.Created, Path.GetDirectoryName(e.FullPath), e.Name));
-          };
+          watcher.Created += (s, e) => ReadAgain(e.FullPath);
+          // A folder changes with its files; only the files are read again.
+          watcher.Changed += (s, e) => { if (!Directory.Exists(e.FullPath)) ReadAgain(e.FullPath); };
+          watcher.Deleted += (s, e) => ReadAgain(e.FullPath);
+          watcher.Renamed += (s, e) => { ReadAgain(e.OldFullPath); ReadAgain(e.FullPath); };
           watcher.EnableRaisingEvents = true;
           mWatchers[Root(path)] = watcher;
         }
@@ -237,13 +234,9 @@ namespace DM
     /// <summary>
     /// A file (or folder) that came, changed or went below a watched folder is read again.
     /// </summary>
-    private void Watcher_Changed(object _sender, FileSystemEventArgs _e)
+    private void ReadAgain(string _path)
     {
-      string path = Path.GetFullPath(_e.FullPath);
-      if (_e.ChangeType == WatcherChangeTypes.Changed && Directory.Exists(path))
-      {
-        return;
-      }
+      string path = Path.GetFullPath(_path);
       Enqueue(token =>
       {
         RemoveFile(path);
