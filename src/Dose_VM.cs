@@ -179,8 +179,7 @@ namespace VM
             DataSources = new DataSourceInfoContainer_VM( DataObject.DataSourceInfoInterface );
          }
 
-         // Update writes the backing fields directly, so apart from DisplayDateTime no change
-         // notification is raised during construction.
+         // Update goes through the properties, so a later change of the model is announced.
          Update( DataObject );
       }
 
@@ -361,24 +360,24 @@ namespace VM
 
       private void UpdateDoseType( DM.IDose _dose )
       {
-         mDoseType = _dose.DoseType;
+         DoseType = _dose.DoseType;
       }
 
       private void UpdateDoseComment( DM.IDose _dose )
       {
-         mDoseComment = _dose.DoseComment;
+         DoseComment = _dose.DoseComment;
       }
 
       private void UpdateDoseSummationType( DM.IDose _dose )
       {
-         mDoseSummationType = SumationTypeConverter( _dose.DoseSummationType );
+         DoseSummationType = SumationTypeConverter( _dose.DoseSummationType );
       }
 
       private void UpdateInfoString( DM.IDose _dose )
       {
          // Example: type "PHYSICAL", comment "boost", kind PLAN give "PHYSICAL boost PLAN". Null
          // parts become empty strings but keep their separating spaces.
-         mInfoString = _dose.DoseType + " "  + _dose.DoseComment + " " + SumationTypeConverter(_dose.DoseSummationType);
+         InfoString = _dose.DoseType + " "  + _dose.DoseComment + " " + SumationTypeConverter(_dose.DoseSummationType);
       }
 
       private void UpdateDisplayDateTime( DM.IDose _dose )
@@ -423,8 +422,7 @@ namespace VM
       }
 
       /// <summary>
-      /// These changes refresh only the backing fields and raise no notification, so bound text
-      /// updates only after some other change.
+      /// These changes refresh the properties, which notify bound text.
       /// </summary>
       private void DosePropertyChanged( object _sender, System.ComponentModel.PropertyChangedEventArgs _e )
       {

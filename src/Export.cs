@@ -62,9 +62,17 @@ namespace VM
             task = new System.Threading.Tasks.Task( () => { _export_dbl.Export( plan_list, data_common_dict, out_path_final, _name_not_available, _action ); }, token );
          }
 
-         // Execute returns without waiting for the task. Exceptions from the export stay on the
-         // task and are never observed here.
+         // Execute returns without waiting for the task. An export that fails reports its error
+         // through the action's status lines.
          task.Start();
+         task.ContinueWith( failed_task =>
+         {
+            if( _action != null )
+            {
+               _action.StatusInformation = new System.Collections.ObjectModel.ObservableCollection<string> { failed_task.Exception.GetBaseException().Message };
+               _action.TaskInProgress = false;
+            }
+         }, System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted );
          return true;
       }
 

@@ -354,6 +354,11 @@ namespace VM
                 (element.Key as INotifyCollectionChanged).CollectionChanged -= element.Value;
             }
             mCollectionChangedEventHandlers.Clear();
+            foreach (var patient_vm in PatientList)
+            {
+                patient_vm.PropertyChanged -= Patient_VM_PropertyChanged;
+                ((INotifyCollectionChanged)patient_vm.NonPlanObjects.Objects.Objects).CollectionChanged -= ObjectsCollection_Changed;
+            }
             mObjectList.Clear();
         }
 
@@ -470,9 +475,10 @@ namespace VM
 
                 plan_vm.Patient.RemovePlan(removed_plan);
                 // The artificial child stands in for a plan that has no beams and no application
-                // setups. It has to leave mObjectList along with the plan, or it would remain as
-                // an orphan entry.
+                // setups. It and the setups have to leave mObjectList along with the plan, or they
+                // would remain as orphan entries.
                 mObjectList.Remove(plan_vm.GetArtificialChild());
+                foreach (var app_setup in plan_vm.ApplicationSetups) mObjectList.Remove(app_setup);
                 mPlanList.Remove(plan_vm);
             }
         }
@@ -826,13 +832,13 @@ namespace VM
 
                     Plan_VM viewModel = this.GetPlanVM(model);
 
-                    // The placeholder is removed and then added back around the patient change.
-                    // The re-added entry may be null if the plan is not using an artificial child.
+                    // The placeholder is removed and then added back around the patient change,
+                    // when the plan uses an artificial child.
                     mObjectList.Remove(viewModel.GetArtificialChild());
 
                     Patient_VM new_patient_vm = this.PatientsMap.GetPatient(model.Patient);
                     viewModel.Patient = new_patient_vm;
-                    mObjectList.Add(viewModel.GetArtificialChild());
+                    if (viewModel.GetArtificialChild() != null) mObjectList.Add(viewModel.GetArtificialChild());
 
                     new_patient_vm.AddPlan(viewModel);
                     break;
@@ -928,6 +934,7 @@ namespace VM
             _removed_patient_vm.PropertyChanged -= Patient_VM_PropertyChanged;
 
             NonPlanObjectsContainer objects = _removed_patient_vm.NonPlanObjects.Objects;
+            ((INotifyCollectionChanged)objects.Objects).CollectionChanged -= ObjectsCollection_Changed;
             if (mObjectList.Contains(objects)) mObjectList.Remove(objects);
 
             mNonPlanObjList.Remove(_removed_patient_vm.NonPlanObjects);

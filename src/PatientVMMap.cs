@@ -43,11 +43,11 @@ namespace VM
     public Patient_VM GetPatient(IPlan _plan)
     {
       Plan_VM plan_vm;
-      // Finds the patient whose plans already contain this plan; if none does, a new view model is
-      // made for the plan's patient.
+      // Finds the patient whose plans already contain this plan; if none does, the view model of
+      // the plan's patient, made when it has none.
       Patient_VM patient = mPatients.Where(p => p.Plans.TryGetValue(_plan, out plan_vm)).FirstOrDefault();
       if (patient == null)
-        patient = AddPatient(((IObjectCommon)_plan).Patient);
+        patient = GetPatient(((IObjectCommon)_plan).Patient);
       return patient;
     }
 

@@ -425,8 +425,8 @@ namespace VM
 
         /// <summary>
         /// Undoes AddPlan: detaches both handlers, drops the plan from every map and list,
-        /// recomputes the dates and data flag, and detaches the patient itself once nothing is
-        /// left.
+        /// recomputes the dates, the data flag and the open-plan state, and detaches the patient
+        /// itself once nothing is left.
         /// </summary>
         public void RemovePlan(IPlan _plan_dm)
         {
@@ -469,6 +469,7 @@ namespace VM
 
             UpdateDisplayDateTime();
             UpdateHasData();
+            UpdateCanOpenPlanState();
             // With no plans, structure sets or non-plan objects remaining, the patient stops
             // listening to its data object and releases its non-plan business layer.
             if (!HasData)

@@ -693,8 +693,8 @@ namespace VM
                     Objects.Insert(Objects.Count, StructureSet);
                 }
                 // The structure set's completeness changes drive the referenced-image state and
-                // the can-open state. That is why they are watched here.
-                if(_plan?.StructureSet?.CompletenessStateInterface != null)
+                // the can-open state. That is why they are watched here, once.
+                if(_plan?.StructureSet?.CompletenessStateInterface != null && !mPropertyChangedList.ContainsValue(_plan.StructureSet.CompletenessStateInterface))
                 {
                     System.ComponentModel.PropertyChangedEventHandler notify_changed = PropertyChangedEventHandlerDispatched(CompletenessState_StructureSet_PropertyChanged);
                     _plan.StructureSet.CompletenessStateInterface.PropertyChanged += notify_changed;
@@ -795,11 +795,11 @@ namespace VM
             UpdateDescription(_plan);
             UpdatePlanIntent(_plan);
             UpdatePlanDateTime(_plan);
-            // The display date is computed before UpdateStructureSet, so here StructureSet still
-            // holds its previous view model (null during construction). A newly created structure
-            // set contributes through its own DisplayDateTime change events instead.
+            // The display date is computed again after UpdateStructureSet, so a newly created
+            // structure set contributes its date at once.
             UpdateDisplayDateTime();
             UpdateStructureSet(_plan);
+            UpdateDisplayDateTime();
             UpdateLoadedFromSource(_plan);
             UpdateCompletnessState(_plan);
             UpdateHasAnyDose(_plan);
@@ -931,10 +931,11 @@ namespace VM
                     case nameof(DataObject.Label):
                         UpdateLabel(plan);
                         break;
-                    // A new structure set also changes which images are referenced and whether the
-                    // plan can be opened, so both are recomputed.
+                    // A new structure set also changes the display date, which images are referenced
+                    // and whether the plan can be opened, so these are recomputed.
                     case nameof(DataObject.StructureSet):
                         UpdateStructureSet(plan);
+                        UpdateDisplayDateTime();
                         UpdateReferencedImagesState(plan);
                         UpdateCanOpenPlanState(plan);
                         break;
@@ -1022,8 +1023,9 @@ namespace VM
                 switch (e.PropertyName)
                 {
                     case nameof(ICompletenessState.CompletenessState):
-                        // The referenced images are subscribed again because their set is read
-                        // from the structure set at its new completeness level.
+                        // The referenced images are registered again because their set is read
+                        // from the structure set at its new completeness level; those already
+                        // watched are skipped.
                         RegisterToReferencedImagesCompletenessState(DataObject.StructureSet);
                         UpdateReferencedImagesState(DataObject);
                         UpdateCanOpenPlanState(DataObject);
@@ -1062,6 +1064,9 @@ namespace VM
             // wrapper so it can be detached on its own.
             foreach (IImage image in _structure_set.ReferencedContourImages.Select(x => x.Item2))
             {
+                // An image already watched is not subscribed again.
+                if (mPropertyChangedList.ContainsValue(image.CompletenessStateInterface))
+                    continue;
                 System.ComponentModel.PropertyChangedEventHandler notify_changed = PropertyChangedEventHandlerDispatched(ImageCompletenessState_PropertyChanged);
                 image.CompletenessStateInterface.PropertyChanged += notify_changed;
                 mPropertyChangedList.Add(notify_changed, image.CompletenessStateInterface);

@@ -276,7 +276,10 @@ namespace VM
         public void Unregister()
         {
             // Subscriptions on completeness interfaces still listed in mRegisteredDataCommon are
-            // not removed here.
+            // removed too.
+            foreach (ICompletenessState completeness_state in mRegisteredDataCommon.Keys)
+                completeness_state.PropertyChanged -= mCompletenessStatePropertyChanged;
+            mRegisteredDataCommon.Clear();
             DataObject.PropertyChanged -= mPropertyChangedEventHandler;
             DataObject.ObjectAdded -= mObjectAddedEventHandler;
             DataObject.ObjectRemoved -= mObjectRemovedEventHandler;

@@ -165,8 +165,8 @@ namespace VM
     #endregion // Visibility
 
     /// <summary>
-    /// The index is reset to 0 only for a non-empty list. With three pages the index becomes 0,
-    /// HasNextPage becomes true and HasPreviousPage becomes false.
+    /// The index is reset to 0 for a non-empty list and to -1 for an empty one. With three pages
+    /// the index becomes 0, HasNextPage becomes true and HasPreviousPage becomes false.
     /// </summary>
     public void ApplyPages(IList<object> _pages)
     {
@@ -176,8 +176,11 @@ namespace VM
       {
         mCurrentPageIndex = 0;
       }
-      // With an empty list and no earlier pages, the index stays -1 and both neighbour flags end
-      // up false.
+      else
+      {
+        mCurrentPageIndex = -1;
+      }
+      // With an empty list the index is -1 and both neighbour flags end up false.
       UpdateHasNeighbouringPages();
     }
     #endregion // Properties

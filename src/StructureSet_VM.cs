@@ -397,9 +397,10 @@ namespace VM
       if (dataObject == null)
         return;
       // Clear the old subscriptions before registering again, so the map holds only images of the
-      // current reference list.
+      // current reference list. The date is recomputed for the images that are already complete.
       UnregisterFromStubImages();
       RegisterToStubImages(dataObject);
+      UpdateDisplayDateTime(dataObject);
     }
 
     // This will automatically insert the calling property's name

@@ -160,6 +160,10 @@ namespace VM
         case NotifyCollectionChangedAction.Remove:
           foreach (var removed_item in _e.OldItems)
           {
+            if (removed_item is NonPlanObjects_VM non_plan_objects)
+              non_plan_objects.PropertyChanged -= Objects_PropertyChanged;
+            if (removed_item is Patient_VM patient)
+              patient.PropertyChanged -= Patient_vm_PropertyChanged;
             NotifyVisibilityObjectRemoved(removed_item);
           }
           break;
@@ -309,6 +313,7 @@ namespace VM
       var contains = false;
       foreach (var word in _words)
       {
+        contains = false;
         if (_name != null)
         {
           contains = _name.IndexOf(word, 0, StringComparison.OrdinalIgnoreCase) != -1;

@@ -122,7 +122,8 @@ namespace VM.FoldersSetup
       AddFolderCmd = new SimpleCommand(Add);
       AddFolderCmd.CanExecuteCommand = _can_be_changed;
       CloseWindowCmd = new SimpleCommand(CloseWindow);
-      CloseWindowCmd.CanExecuteCommand = _can_be_changed;
+      // A read-only window can be closed too.
+      CloseWindowCmd.CanExecuteCommand = true;
       ApplyChangedFoldersCmd = new SimpleAsyncCommand(ApplyChangedFolders);
       ApplyChangedFoldersCmd.CanExecuteCommand = _can_be_changed;
       CanBeChanged = _can_be_changed;
@@ -160,6 +161,9 @@ namespace VM.FoldersSetup
       foreach (var folder in mFolders.ToList()) // We need a copy of the collection because it can be changed during the loop
         RemoveFolder(folder);
 
+      // Without setup data the list stays empty.
+      if (_folders == null)
+        return;
       foreach (var folder in _folders.Folders)
         Add(folder);
     }

@@ -150,8 +150,8 @@ namespace VM.ViewerViewModel
         {
             var dvh_property_changed_handler = Usuals.EventTools.PropertyChangedEventHandlerDispatched(Dvh_PropertyChanged);
             _dvh.PropertyChanged += dvh_property_changed_handler;
-            // Dictionary.Add throws if the same histogram is added twice while still registered,
-            // since entries are never removed from the dictionary.
+            // Dictionary.Add throws if the same histogram is added twice while still registered;
+            // UnRegisterToDVHEvents removes its entry.
             DictionaryDVH_PropertieChangedEventHandlers.Add(_dvh, dvh_property_changed_handler);
         }
         private void UnRegisterToDVHEvents(IDVH _dvh)
@@ -161,6 +161,7 @@ namespace VM.ViewerViewModel
             if (DictionaryDVH_PropertieChangedEventHandlers.TryGetValue(_dvh, out dvh_property_changed_handler))
             {
                 _dvh.PropertyChanged -= dvh_property_changed_handler;
+                DictionaryDVH_PropertieChangedEventHandlers.Remove(_dvh);
             }
         }
         private void Dvh_PropertyChanged(object sender, PropertyChangedEventArgs e)

@@ -18,6 +18,7 @@ namespace VM.ViewerViewModel
             }
             // Hooks the rows present at construction; the region collection itself is only tracked
             // once ImageView_VM raises a ROIs change.
+            RoisVM = ViewModel?.ROIs;
             RegisterRoiPropertyChanges(ViewModel?.ROIs);
         }
         public bool IsVisible(DM.IDVH _dvh_dm)
@@ -75,12 +76,13 @@ namespace VM.ViewerViewModel
         }
         private void ROIs_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            // A replaced row list is rehooked; rows added inside an existing list are not picked
-            // up here.
+            // A replaced row list is rehooked, and the collection stays tracked; rows added inside
+            // an existing list are not picked up here.
             if (sender is IROIs_VM && sender == RoisVM && e.PropertyName == "ROIList")
             {
                 UnRegisterRoiPropertyChanges();
                 RegisterRoiPropertyChanges(sender as IROIs_VM);
+                RoisVM.PropertyChanged += ROIs_PropertyChanged;
             }
         }
         private void RegisterRoiPropertyChanges(IROIs_VM _rois_vm)
@@ -92,6 +94,7 @@ namespace VM.ViewerViewModel
             foreach (var roi_vm in _rois_vm.ROIList)
             {
                 roi_vm.PropertyChanged += Roi_PropertyChanged;
+                mRegisteredRois.Add(roi_vm);
             }
         }
         private void UnRegisterRoiPropertyChanges()
@@ -101,10 +104,12 @@ namespace VM.ViewerViewModel
                 return;
             }
             RoisVM.PropertyChanged -= ROIs_PropertyChanged;
-            foreach(var roi_vm in RoisVM.ROIList)
+            // The rows that were hooked, which a replaced list no longer holds.
+            foreach(var roi_vm in mRegisteredRois)
             {
                 roi_vm.PropertyChanged -= Roi_PropertyChanged;
             }
+            mRegisteredRois.Clear();
         }
         private void Roi_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
@@ -144,5 +149,6 @@ namespace VM.ViewerViewModel
 
         private ImageView_VM ViewModel { get; }
         private IROIs_VM RoisVM { get; set; }
+        private System.Collections.Generic.List<IROI_VM> mRegisteredRois = new System.Collections.Generic.List<IROI_VM>();
     }
 }

@@ -90,7 +90,7 @@ namespace VM.ViewerViewModel
 
       // With no position the dose value is null, but the units are still looked up.
       if (_position.HasValue)
-        _dose_value = PlanBL.GetPlanDoseValue(_position.Value, FOR, Plan);
+        _dose_value = PlanBL?.GetPlanDoseValue(_position.Value, FOR, Plan);
 
       _units = PlanBL?.GetPlanDoseUnits(Plan);
 		}
@@ -100,8 +100,7 @@ namespace VM.ViewerViewModel
       Plan = _plan;
       FOR = _for;
       PlanBL = _planBL;
-      // When Plan is null, IsDoseToDisplay keeps its previous value rather than resetting to
-      // false.
+      // When Plan is null, there is no dose to display.
       UpdateIsDoseToDisplay();
     }
     
@@ -133,7 +132,11 @@ namespace VM.ViewerViewModel
     void UpdateIsDoseToDisplay()
     {
       if (Plan == null)
+      {
+        IsDoseToDisplay = false;
+        UpdateShowDoseToFrameDistance();
         return;
+      }
 
       // Dose is shown if either a plan dose or beam doses exist; a null PlanBL counts as having no
       // dose.

@@ -751,9 +751,8 @@ namespace VM.ViewerViewModel {
     /// the dose layer is hidden. A null or still-pending result also collapses the layer.
     /// </summary>
     private void UpdateDoseImage(CoordinateSystem _combined_tranformation, bool _try_again = true) {
-      // The condition passes when only DoseDBL exists, yet PlanBL is dereferenced inside, so
-      // PlanBL must be set whenever the shading modes are active.
-      if(mDataFramework.DoseDBL != null || PlanBL != null) {
+      // Both the dose and the plan data layers are needed, because PlanBL is dereferenced inside.
+      if(mDataFramework.DoseDBL != null && PlanBL != null) {
         if(DoseServices.DoseDrawing == DoseDrawing.ISOLINES_ISOSHADES
           || DoseServices.DoseDrawing == DoseDrawing.ISOSHADES) {
           PlanBL.GetDoseFromPlan(Plan);

@@ -36,6 +36,8 @@ namespace VM.ViewerViewModel
 		private System.Windows.Media.Brush mBrush;
 		private Visibility mVisible;
 		private Boolean mHighlighted;
+		private EventHandler<PlanDataUpdatedEventArgs> mDataUpdatedHandler;
+		private EventHandler<PlanDataUpdatedEventArgs> mDoseInitializedHandler;
 		#endregion
 
 		public event PropertyChangedEventHandler PropertyChanged;
@@ -44,16 +46,18 @@ namespace VM.ViewerViewModel
 		public Isoline_VM(DM.IIsolineDM _data_object, IIsolineBL _isoline_bl, IImageViewProperties_VM _image_view_properties, Color? _fixed_color = null)
 		{
 			DataObject = _data_object;
-			// These subscriptions are removed again in Unregister. The BL DataUpdated and
-			// DoseInitialized handlers are not removed there.
+			// These subscriptions are removed again in Unregister, the BL ones through the kept
+			// wrappers.
 			DataObject.PropertyChanged += DataObject_PropertyChanged;
 
 			ImageViewProperties = _image_view_properties;
 			ImageViewProperties.PropertyChanged += ImageViewProperties_PropertyChanged;
 
 			IsolineBL = _isoline_bl;
-			IsolineBL.DataUpdated += EventTools.EventHandlerDispatched<PlanDataUpdatedEventArgs>(IsolineBL_DataUpdated);
-			IsolineBL.DoseInitialized += EventTools.EventHandlerDispatched<PlanDataUpdatedEventArgs>(IsolineBL_DoseInitialized);
+			mDataUpdatedHandler = EventTools.EventHandlerDispatched<PlanDataUpdatedEventArgs>(IsolineBL_DataUpdated);
+			mDoseInitializedHandler = EventTools.EventHandlerDispatched<PlanDataUpdatedEventArgs>(IsolineBL_DoseInitialized);
+			IsolineBL.DataUpdated += mDataUpdatedHandler;
+			IsolineBL.DoseInitialized += mDoseInitializedHandler;
 			// Set before Color so that a fixed colour sets the brush first. The Color setter only
 			// rebuilds the brush when the value changes.
 			FixedColor = _fixed_color;
@@ -192,6 +196,8 @@ namespace VM.ViewerViewModel
 		{
 			DataObject.PropertyChanged -= DataObject_PropertyChanged;
 			ImageViewProperties.PropertyChanged -= ImageViewProperties_PropertyChanged;
+			IsolineBL.DataUpdated -= mDataUpdatedHandler;
+			IsolineBL.DoseInitialized -= mDoseInitializedHandler;
 		}
 
 		public Boolean IsAtPosition(Point _position, Double _tolerance)

@@ -92,6 +92,7 @@ namespace VM.ViewerViewModel
 		{
 			RemoveAllIsolines();
 			LiveIsoline?.Unregister();
+			((INotifyCollectionChanged)DataObject.IsolinesList).CollectionChanged -= Coll_CollectionChanged;
 		}
 		#endregion
 
@@ -165,7 +166,7 @@ namespace VM.ViewerViewModel
 		/// </summary>
 		private void Coll_CollectionChanged(object _sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs _e)
 		{
-			// Replace and Move are ignored, so a replaced DM entry keeps its old view-model.
+			// Move is ignored; a replaced DM entry swaps its view-model.
 			switch (_e.Action)
 			{
 				case System.Collections.Specialized.NotifyCollectionChangedAction.Add:
@@ -191,6 +192,15 @@ namespace VM.ViewerViewModel
 							Remove(isoline_dm);
 						}
 					}
+				}
+				break;
+
+				case System.Collections.Specialized.NotifyCollectionChangedAction.Replace:
+				{
+					foreach (object old_item in _e.OldItems)
+						Remove(old_item as DM.IIsolineDM);
+					foreach (DM.IIsolineDM isoline_dm in _e.NewItems.OfType<DM.IIsolineDM>())
+						Add(isoline_dm);
 				}
 				break;
 

@@ -66,10 +66,12 @@ namespace VM.ViewerViewModel
             // Existing series are added before the collection handler is attached, so nothing is
             // added twice; AddSeries also skips duplicates.
             PopulateModel(DVHGraph);
+            // A graph already in absolute mode gets its absolute axis in place of the percent axis.
+            UpdateYAxis();
             DVHGraph.DVHSeries.CollectionChanged += DVHSeries_CollectionChanged;
             DVHGraph.PropertyChanged += DVHGraph_PropertyChanged;
             // The tracker handler does its work only when the extra hover axis was requested in
-            // the constructor.
+            // the constructor, and only in relative mode, where no absolute axis is shown.
             TrackerChanged += OxyPlotModelWrapper_TrackerChanged;
         }
 
@@ -186,7 +188,7 @@ namespace VM.ViewerViewModel
 
         private void OxyPlotModelWrapper_TrackerChanged(object sender, TrackerEventArgs e)
         {
-            if (UseAditionalYAxis)
+            if (UseAditionalYAxis && DVHGraph.DvhMode == DvhMode.DVH_RELATIVE)
             {
                 // The hit series is null when the mouse is not over a curve, which takes the else
                 // branch and hides the hover axis.
@@ -386,6 +388,9 @@ namespace VM.ViewerViewModel
             if (oxyplot_series != null)
             {
                 Series.Remove(oxyplot_series);
+                // The axes follow the remaining series.
+                RescaleAxis();
+                UpdateAbsoluteAxisMaximum();
                 InvalidatePlot(true);
             }
         }

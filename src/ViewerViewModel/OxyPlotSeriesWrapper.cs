@@ -125,7 +125,7 @@ namespace VM.ViewerViewModel
             var title = string.Empty;
             var dose_point = _p.X;
             // The value the chart does not plot is converted by the BL from the plotted one;
-            // either value can end up null and then prints as empty.
+            // either value can end up null, also without a BL, and then prints as empty.
             double? volume_relative_point = 0.0;
             double? volume_absolute_point = 0.0;
 
@@ -133,11 +133,11 @@ namespace VM.ViewerViewModel
             {
                 case DvhMode.DVH_RELATIVE:
                     volume_relative_point = _p.Y;
-                    volume_absolute_point = DoseStatisticsBL.GetAbsoluteVolume(volume_relative_point.Value, DVHSeries.DVH.Roi);
+                    volume_absolute_point = DoseStatisticsBL?.GetAbsoluteVolume(volume_relative_point.Value, DVHSeries.DVH.Roi);
                     break;
                 case DvhMode.DVH_ABSOLUTE:
                     volume_absolute_point = _p.Y;
-                    volume_relative_point = DoseStatisticsBL.GetRelativeValue(volume_absolute_point.Value, DVHSeries.DVH.Roi);
+                    volume_relative_point = DoseStatisticsBL?.GetRelativeValue(volume_absolute_point.Value, DVHSeries.DVH.Roi);
                     break;
                 default:
                     break;

@@ -264,8 +264,9 @@ namespace VM.ViewerViewModel
 
         private void UpdateDisplayStates()
         {
-            // Display flags only report whether the BL finds any ROI in each group; the selection
-            // tri-states are not changed here.
+            // Display flags report whether the BL finds any ROI in each group; the selection
+            // tri-states are recomputed from the current ROIs.
+            ROIs_VM_BL.UpdateSelectionGroupFlags(this);
             AvoidanceROIsToDisplay = ROIs_VM_BL.GetROIs(this, BL.ROITypeGroup.AVOIDANCE).Any();
             TargetROIsToDisplay = ROIs_VM_BL.GetROIs(this, BL.ROITypeGroup.TARGET).Any();
         }

@@ -54,6 +54,13 @@ namespace VM.Tests
       Assert.Equal(NewViewModel.ApprovalStatusVM.APPROVED, plan.ApprovalModule.ApprovalStatus);
       Assert.Equal((CanOpenPlanState_VM.PLAN_TO_OPEN, ReferencedImagesState_VM.ALL_REFERENCED_IMAGES_LOADED), (plan.CanOpenPlanState, plan.ReferencedImagesState));
       Assert.True(plan.HasFullDose && plan.HasRTImage);
+      var dose = plan.Doses.Doses.Single();
+      var changed = new System.Collections.Generic.List<string>();
+      dose.PropertyChanged += (sender, e) => changed.Add(e.PropertyName);
+      ((Dose)dose.DataObject).DoseComment = "boost";
+      ((Dose)dose.DataObject).NotifyPropertyChanged("DoseComment");
+      Assert.Equal(new[] { "DoseComment", "InfoString" }, changed);
+      Assert.Equal("PHYSICAL boost PLAN", dose.InfoString);
       Assert.Equal("SS1", plan.StructureSet.Name);
       Assert.Equal(new[] { "AP", "Arc" }, gallery.ObjectList.OfType<Beam_VM>().Select(beam => beam.Name));
       Assert.All(gallery.ObjectList, row => Assert.True(gallery.VisibilityManager.IsVisible(row)));
@@ -73,6 +80,9 @@ namespace VM.Tests
       files.WritePlan(_with_beams: false);
       files.WriteStructureSet();
       new TestPatient(fixture.Temp.Sub("data/2"), "P2").WritePlan();
+      var brachy = new TestPatient(fixture.Temp.Sub("data/3"), "P3");
+      brachy.Common("RTPLAN", brachy.PlanUID).Seq(DicomTags.ApplicationSetupSequence, new DicomBuilder().Str(DicomTags.ApplicationSetupNumber, "1", "IS"))
+        .Save(Path.Combine(brachy.Folder, "RP.dcm"));
 
       await fixture.DataModel.AddToDomainDM(new[] { fixture.Temp.Sub("data") });
 
@@ -80,6 +90,7 @@ namespace VM.Tests
       var plan = gallery.PlanList.Single(p => p.Patient.ID == "P1");
       Assert.Contains(gallery.ObjectList, row => row is ArtificialPlanChild_VM);
       Assert.Equal(2, gallery.ObjectList.OfType<Beam_VM>().Count());
+      Assert.Single(gallery.ObjectList.OfType<ApplicationSetup_VM>());
       Assert.Equal((CanOpenPlanState_VM.PLAN_MISSING_IMAGES, ReferencedImagesState_VM.NOT_ALL_REFERENCED_IMAGES_LOADED), (plan.CanOpenPlanState, plan.ReferencedImagesState));
 
       await fixture.DataModel.DoNotWatchFolders(new[] { fixture.Temp.Sub("data") });
@@ -153,6 +164,10 @@ namespace VM.Tests
       Wait.Until(() => action.StatusInformation.Count > 0);
       Assert.Equal(new[] { "CT10.dcm", "CT11.dcm", "CT12.dcm", "RP.dcm" },
         Directory.GetFiles(Path.Combine(out_path, "Doe_John")).Select(Path.GetFileName).OrderBy(name => name));
+      // A folder that cannot be made is reported.
+      var failed = new ExportAction();
+      new Export(manager).Execute(new FolderChoice(Path.Combine(out_path, "Doe_John", "RP.dcm")), null, "Unknown", out string _, new ExportDBL(), null, failed);
+      Wait.Until(() => failed.StatusInformation.Count > 0 && !failed.TaskInProgress);
 
       manager.SelectionToggle(plan);
       Assert.Equal((SelectionStates_VM.PARTIALLY_SELECTED, SelectionStates_VM.UNSELECTED), (manager.GetSelectionState(patient), manager.GetSelectionState(plan)));
@@ -172,6 +187,65 @@ namespace VM.Tests
       await fixture.DataModel.AddToDomainDM(new[] { fixture.Temp.Sub("data") });
 
       Assert.Empty(fixture.Gallery.PlanList);
+    }
+
+    [Fact]
+    public async Task APlanMovedToAnotherPatientKeepsItsRowsAndOneViewModelAPatient()
+    {
+      using var fixture = new GalleryFixture();
+      new TestPatient(fixture.Temp.Sub("a")).WritePlan();
+      new TestPatient(fixture.Temp.Sub("b"), "P2").WriteCT();
+      await fixture.DataModel.AddToDomainDM(new[] { fixture.Temp.Path });
+      var plan = fixture.DataModel.Plans.Single();
+      var map = new PatientVMMap(fixture.Framework.PatientDBL, fixture.Framework.DatedBL, fixture.Framework.BLClassFactory, fixture.DataModel, fixture.Framework.SeriesDBL);
+      Assert.Same(map.GetPatient(plan.Patient), map.GetPatient(plan));
+      Assert.Single(map.Patients);
+
+      plan.Patient = fixture.DataModel.Patients.Single(patient => patient.ID == "P2");
+
+      Assert.DoesNotContain(null, fixture.Gallery.ObjectList);
+      Assert.Equal("P2", fixture.Gallery.PlanList.Single().Patient.ID);
+    }
+
+    [Fact]
+    public async Task RemovingOneOfTwoPlansRecomputesThePatientsOpenPlanState()
+    {
+      using var fixture = new GalleryFixture();
+      var files = new TestPatient(fixture.Temp.Sub("a"));
+      files.WriteAll();
+      files.Common("RTPLAN", files.PlanUID + "1").Save(fixture.Temp.Sub("b/RP.dcm"));
+      await fixture.DataModel.AddToDomainDM(new[] { fixture.Temp.Sub("a"), fixture.Temp.Sub("b") });
+      var patient = fixture.Gallery.PatientList.Single();
+      Assert.Equal(CanOpenPatientPlanState_VM.MORE_PLANS_AVAILABLE, patient.CanOpenPlanState);
+
+      await fixture.DataModel.DoNotWatchFolders(new[] { fixture.Temp.Sub("b") });
+
+      Assert.Equal(CanOpenPatientPlanState_VM.PLAN_TO_OPEN, patient.CanOpenPlanState);
+    }
+
+    [Fact]
+    public async Task APatientStaysPartlySelectedThroughItsGroupAndSelectedWhenANewRowIsHidden()
+    {
+      using var fixture = new GalleryFixture();
+      var files = new TestPatient(fixture.Temp.Sub("data"));
+      files.WriteCT();
+      files.WriteCT(_series: 1);
+      await fixture.DataModel.AddToDomainDM(new[] { fixture.Temp.Sub("data") });
+      var manager = new SelectionManager(fixture.Gallery.VisibilityManager);
+      var patient = fixture.Gallery.PatientList.Single();
+      var series = fixture.Gallery.SeriesObjectList.ToList();
+
+      manager.SelectionToggle(series[0]);
+      manager.SelectionToggle(series[1]);
+      manager.SelectionToggle(series[1]);
+      Assert.Null(patient.Selected);
+
+      manager.SelectionToggle(patient);
+      fixture.Gallery.VisibilityManager.SetFilterText("nobody");
+      files.WriteCT(_series: 2);
+      await fixture.DataModel.AddToDomainDM(new[] { fixture.Temp.Sub("data") });
+      Assert.True(manager.IsSelected(patient));
+      Assert.True(patient.Selected);
     }
   }
 }

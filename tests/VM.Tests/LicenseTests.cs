@@ -55,6 +55,11 @@ namespace VM.Tests
       Assert.False(splash.HasNextPage);
       Assert.Equal("one", splash.PreviousPage());
       Assert.True(splash.IsFirstPage);
+
+      splash.NextPage();
+      splash.ApplyPages(new List<object>());
+      Assert.False(splash.HasPreviousPage);
+      Assert.Null(splash.PreviousPage());
     }
   }
 }

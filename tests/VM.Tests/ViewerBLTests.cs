@@ -6,6 +6,7 @@ using BaseMath;
 using BL;
 using DM;
 using MathNet.Spatial.Euclidean;
+using VM.ViewerViewModel;
 using Xunit;
 
 namespace VM.Tests
@@ -237,6 +238,56 @@ namespace VM.Tests
       Wait.Until(() => ui.Run(() => graph.AllDvhsAvailable));
       Assert.Equal(loaded.Plan.DVHs.Count(dvh => dvh.CalculationState == DVH_CALCULATION_STATE.SUCCESS), ui.Run(() => graph.DVHSeries.Count));
       Assert.NotEmpty(graph.DVHSeries);
+    }
+
+    [Fact]
+    public async Task AHistogramRemovedAndAddedAgainGetsItsCurve()
+    {
+      using var loaded = await Load(files => files.WriteAll());
+      var graph = new DVHGraph_VM(loaded.Plan, loaded.Framework.PlanDBL, null, new AllVisible(), loaded.Framework.DoseStatiscticsBL);
+      var dvh = new DVH(loaded.Plan.StructureSet.ROIs.First());
+
+      loaded.Plan.AddDVH(dvh);
+      loaded.Plan.RemoveDVH(dvh);
+      loaded.Plan.AddDVH(dvh);
+      dvh.SetResult(DVH_CALCULATION_STATE.SUCCESS, new[] { 1.0, 0.5 }, 1, 1, false);
+
+      Assert.Same(dvh, Assert.Single(graph.DVHSeries).DVH);
+    }
+
+    [Fact]
+    public async Task TheDVHChartKeepsTheAxisOfItsModeAndShowsTheTrackerTextWithoutStatistics()
+    {
+      using var loaded = await Load(files => files.WriteAll());
+      var graph = new DVHGraph_VM(loaded.Plan, loaded.Framework.PlanDBL, null, new AllVisible(), loaded.Framework.DoseStatiscticsBL);
+      loaded.PlanDBL.CalculateDVHs(loaded.Plan);
+      graph.DvhMode = DvhMode.DVH_ABSOLUTE;
+
+      var chart = new OxyPlotModelWrapper(graph, null, true);
+      Assert.Equal(new[] { "ccm" }, chart.Axes.Where(axis => axis.Position == OxyPlot.Axes.AxisPosition.Left).Select(axis => axis.Unit));
+      // The mouse leaves the curves.
+      chart.RaiseTrackerChanged(null);
+      Assert.Equal(new[] { "ccm" }, chart.Axes.Where(axis => axis.Position == OxyPlot.Axes.AxisPosition.Left).Select(axis => axis.Unit));
+
+      OxyPlot.SvgExporter.ExportToString(chart, 400, 300, false, null, false);
+      var curve = chart.Series.OfType<OxyPlotSeriesWrapper>().First();
+      Assert.Contains("Dose [Gy]", curve.GetNearestPoint(curve.Transform(curve.Points[0]), true).Text);
+    }
+
+    [Fact]
+    public async Task TheDoseServicesShowNoDoseWithoutAPlanOrItsBL()
+    {
+      using var loaded = await Load(files => files.WriteAll());
+      var frame = ((DM.Dose)loaded.Plan.Doses.First()).FOR;
+      var services = new DoseServices(loaded.Plan, frame, loaded.Framework.PlanDBL) { DoseDrawing = DoseDrawing.ISOLINES };
+      Assert.True(services.IsDoseToDisplay && services.ShowDoseToFrameDistance);
+
+      services.UpdateServices(null, null, loaded.Framework.PlanDBL);
+      Assert.False(services.IsDoseToDisplay || services.ShowDoseToFrameDistance);
+
+      services.UpdateServices(loaded.Plan, frame, null);
+      services.GetDoseValue(new Point3D(1, 1, 0), out double? dose, out DoseUnits? units);
+      Assert.Null(dose);
     }
   }
 }
