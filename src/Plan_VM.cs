@@ -688,6 +688,8 @@ namespace VM
                     StructureSet = new StructureSet_VM(structure_set, DatedBL);
                     StructureSet.PropertyChanged += StructureSet_VM_PropertyChanged;
                     mPropertyChangedList.Add(StructureSet_VM_PropertyChanged, StructureSet);
+                    // The new structure set's date counts at once.
+                    UpdateDisplayDateTime();
                     // Inserting at Count appends, so the structure set always follows Beams and
                     // Doses in Objects.
                     Objects.Insert(Objects.Count, StructureSet);
@@ -795,11 +797,11 @@ namespace VM
             UpdateDescription(_plan);
             UpdatePlanIntent(_plan);
             UpdatePlanDateTime(_plan);
-            // The display date is computed again after UpdateStructureSet, so a newly created
-            // structure set contributes its date at once.
+            // The display date is computed before UpdateStructureSet, so here StructureSet still
+            // holds its previous view model (null during construction). UpdateStructureSet folds in
+            // the date of a newly created structure set.
             UpdateDisplayDateTime();
             UpdateStructureSet(_plan);
-            UpdateDisplayDateTime();
             UpdateLoadedFromSource(_plan);
             UpdateCompletnessState(_plan);
             UpdateHasAnyDose(_plan);
@@ -931,11 +933,10 @@ namespace VM
                     case nameof(DataObject.Label):
                         UpdateLabel(plan);
                         break;
-                    // A new structure set also changes the display date, which images are referenced
-                    // and whether the plan can be opened, so these are recomputed.
+                    // A new structure set also changes which images are referenced and whether the
+                    // plan can be opened, so both are recomputed.
                     case nameof(DataObject.StructureSet):
                         UpdateStructureSet(plan);
-                        UpdateDisplayDateTime();
                         UpdateReferencedImagesState(plan);
                         UpdateCanOpenPlanState(plan);
                         break;

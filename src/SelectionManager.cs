@@ -299,20 +299,10 @@ namespace VM
 
             IsAnySelection = mSelectedList.Any();
             UpdateSelectionStates(SelectedList);
-            SelectionStates_VM parent_state = IsSelected(parent) ? SelectionStates_VM.SELECTED : SelectionStates_VM.UNSELECTED;
             // A parent still in the list stays SELECTED. Otherwise it stays PARTIALLY_SELECTED
             // while at least one visible child remains selected or partially selected; otherwise
             // it becomes UNSELECTED.
-            foreach(object item_object in parent.GetSelectChildren())
-            {
-                ISelectable item = item_object as ISelectable;
-                if(parent_state == SelectionStates_VM.UNSELECTED && item != null && GetSelectionState(item) != SelectionStates_VM.UNSELECTED && this.VisibilityManager.IsVisible(item))
-                {
-                    parent_state = SelectionStates_VM.PARTIALLY_SELECTED;
-                    break;
-                }
-            }
-            parent.SetSelectionState(parent_state);
+            parent.SetSelectionState(GetSelectionState(parent));
 
             // Recursing upward repeats the check for every ancestor up to the root.
             UnselectParentItem(parent);

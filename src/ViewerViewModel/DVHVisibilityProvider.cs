@@ -76,13 +76,12 @@ namespace VM.ViewerViewModel
         }
         private void ROIs_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            // A replaced row list is rehooked, and the collection stays tracked; rows added inside
-            // an existing list are not picked up here.
+            // A replaced row list is rehooked; rows added inside an existing list are not picked
+            // up here.
             if (sender is IROIs_VM && sender == RoisVM && e.PropertyName == "ROIList")
             {
                 UnRegisterRoiPropertyChanges();
                 RegisterRoiPropertyChanges(sender as IROIs_VM);
-                RoisVM.PropertyChanged += ROIs_PropertyChanged;
             }
         }
         private void RegisterRoiPropertyChanges(IROIs_VM _rois_vm)
@@ -103,8 +102,8 @@ namespace VM.ViewerViewModel
             {
                 return;
             }
-            RoisVM.PropertyChanged -= ROIs_PropertyChanged;
-            // The rows that were hooked, which a replaced list no longer holds.
+            // The rows that were hooked are unhooked, also when a replaced list no longer holds
+            // them. The collection listener stays; ViewModel_PropertyChanged swaps it.
             foreach(var roi_vm in mRegisteredRois)
             {
                 roi_vm.PropertyChanged -= Roi_PropertyChanged;

@@ -131,16 +131,9 @@ namespace VM.ViewerViewModel
 
     void UpdateIsDoseToDisplay()
     {
-      if (Plan == null)
-      {
-        IsDoseToDisplay = false;
-        UpdateShowDoseToFrameDistance();
-        return;
-      }
-
-      // Dose is shown if either a plan dose or beam doses exist; a null PlanBL counts as having no
-      // dose.
-      IsDoseToDisplay = (PlanBL?.HasDoseFromPlanDose(Plan) ?? false) || (PlanBL?.HasDoseFromBeamDoses(Plan) ?? false);
+      // Dose is shown if either a plan dose or beam doses exist; a null Plan or PlanBL counts as
+      // having no dose.
+      IsDoseToDisplay = Plan != null && ((PlanBL?.HasDoseFromPlanDose(Plan) ?? false) || (PlanBL?.HasDoseFromBeamDoses(Plan) ?? false));
       UpdateShowDoseToFrameDistance();
     }
 

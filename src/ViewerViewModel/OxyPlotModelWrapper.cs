@@ -400,8 +400,8 @@ namespace VM.ViewerViewModel
         /// </summary>
         private void RescaleAxis()
         {
-            // Both Y axes go back to their full range whenever a series is added, which discards
-            // any zoom the user made.
+            // Both Y axes go back to their full range whenever a series is added or removed, which
+            // discards any zoom the user made.
             Y_Relative.Zoom(0, 110);
             Y_Absolute?.Zoom(0, Y_Absolute.AbsoluteMaximum);
             double? independent_max = null; // xmax for volume data
